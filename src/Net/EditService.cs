@@ -274,7 +274,7 @@ namespace UltimateSCM.Net
                 var r = SyncServer.ApplyEdits(hostExempt, host + " (host)", host);
                 // A refusal returns before the history push, so nothing from this call can be
                 // undone.
-                if (!r.ok) { Notify?.Invoke(r.key, r.arg, true); return false; }
+                if (!r.ok) { Notify?.Invoke(r.errorKey, r.arg, true); return false; }
                 applied += hostExempt.Count;
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UltimateSCM.Core;

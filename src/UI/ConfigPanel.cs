@@ -2081,7 +2081,7 @@ namespace UltimateSCM.UI
             }
             // On failure every draft stays for another try. On success only the drafts that were
             // sent are removed.
-            if (EditService.SetMany(batch, silentToast: true, allowUnknownHost: false))
+            if (EditService.SetMany(batch))
             {
                 foreach (KeyValuePair<EntryInfo, string> item in batch)
                 {
