@@ -36,11 +36,7 @@ namespace UltimateSCM.Tests
         /// <summary>The plug-in runs (requests are its coroutines); "DeepL" and "MyMemory" stand for the fakes.</summary>
         private void Use(Fake first, Fake fallback)
         {
-            if (Plugin.Instance == null)
-            {
-                CoreTests.NewGameRoot();
-                new GameObject("Ultimate SCM").AddComponent<Plugin>();
-            }
+            TestHost.StartPlugin();
             Plugin.LanguageSetting.Value = "German";
             Plugin.TranslationProvider.Value = "DeepL";
             Plugin.TranslationFallback.Value = "MyMemory";
