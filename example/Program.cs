@@ -17,6 +17,7 @@ namespace Example
         {
             string dir = "game";
             int serverPort = 0;
+            string laidOut = "UltimateSCM.dll,SampleMod.dll";
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 string value = args[i + 1];
@@ -28,16 +29,20 @@ namespace Example
                     case "--id": GameHost.PlatformId = value; break;
                     case "--world": GameHost.WorldName = value; break;
                     case "--language": GameHost.Language = value; break;
+                    case "--plugins": laidOut = value; break;
                     default: System.Console.Error.WriteLine("Unknown option " + args[i]); return 2;
                 }
             }
 
-            // The game folder: the plug-ins are copied next to each other, as BepInEx finds them.
+            // The game folder: the plug-ins of --plugins are copied next to each other, as BepInEx
+            // finds them; the host's other plug-ins are taken out of it.
             dir = Path.GetFullPath(dir);
             string plugins = Path.Combine(dir, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
-            foreach (string dll in new[] { "UltimateSCM.dll", "SampleMod.dll" })
-                File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(plugins, dll), true);
+            foreach (string dll in new[] { "UltimateSCM.dll", "SampleMod.dll", "SyncedMod.dll" })
+                if (Array.IndexOf(laidOut.Split(','), dll) >= 0)
+                    File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(plugins, dll), true);
+                else File.Delete(Path.Combine(plugins, dll));
             GameHost.GameDir = dir;
             Paths.SetGameRoot(dir);
             Chainloader.LoadPlugins(plugins);

@@ -56,7 +56,7 @@ namespace SampleMod
             _greeting = Config.Bind("General", "Greeting", "Welcome, traveller!",
                 new ConfigDescription("Message shown when the mod starts. Takes effect after a game restart.", null, "scm:restart"));
             _voiceLanguage = Config.Bind("General", "VoiceLanguage", "English",
-                new ConfigDescription("Language of the spoken hints.", new AcceptableValueList<string>("English", "German", "Spanish")));
+                new ConfigDescription("Language of the spoken hints.", new AcceptableValueList<string>("English", "German", "Spanish", "French", "Italian", "Polish")));
 
             _maxStackSize = Config.Bind("Gameplay", "MaxStackSize", 50,
                 new ConfigDescription("Largest number of items in one inventory slot.", new AcceptableValueRange<int>(1, 999)));

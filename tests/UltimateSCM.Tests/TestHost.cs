@@ -40,6 +40,23 @@ namespace UltimateSCM.Tests
             for (int i = 0; i < count; i++) EngineHost.RunFrame();
         }
 
+        /// <summary>Presses a key, then runs the frames that the panel answers in.</summary>
+        public static void Key(KeyCode key, bool control = false)
+        {
+            EngineHost.PressKey(key, control);
+            Frames(3);
+        }
+
+        public static RecordedControl Need(string text) => EngineHost.Find(text) ?? throw new Xunit.Sdk.XunitException("No control " + text);
+
+        public static void Click(string text) => Click(Need(text));
+
+        public static void Click(RecordedControl c)
+        {
+            EngineHost.Click(c);
+            Frames(3);
+        }
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

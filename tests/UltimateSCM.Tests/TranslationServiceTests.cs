@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using UltimateSCM.Core;
 using UltimateSCM.Translation;
 using UnityEngine;
@@ -30,6 +32,10 @@ namespace UltimateSCM.Tests
                 else onOk("[" + targetIso + "] " + text);
             }
         }
+
+        /// <summary>The plug-in's own factory (DeepL and MyMemory), kept before a test puts in the fakes.</summary>
+        private static readonly Func<string, ITranslator> RealProviders;
+        static TranslationServiceTests() { RealProviders = TranslationService.ProviderFactory; }
 
         private readonly List<string> _notes = new List<string>();
 
@@ -85,6 +91,29 @@ namespace UltimateSCM.Tests
             TranslationService.Toggle(e1);
             Assert.Equal(State.Original, TranslationService.GetState(e1));
             Assert.Equal(e1.Description, TranslationService.DisplayText(e1));
+        }
+
+        [Fact]
+        public void AModIsTranslatedThroughTheStandInAndShownInTheOriginalAgain()
+        {
+            int port = TestHost.FreePort();
+            Environment.SetEnvironmentVariable("STANDIN_WEB_BASE", "http://127.0.0.1:" + port);
+            using var server = new TranslationServer.Server(port);
+            Use(null, null);
+            TranslationService.ProviderFactory = RealProviders;
+            Plugin.DeepLKey.Value = "test-key:fx";
+            List<EntryInfo> entries = ConfigCatalog.GetMods().First(m => m.Guid == "example.samplemod").Entries
+                .Where(e => !string.IsNullOrWhiteSpace(e.Description)).ToList();
+            Assert.NotEmpty(entries);
+
+            TranslationService.TranslateMany(entries);
+            for (int i = 0; i < 2000 && TranslationService.Pending > 0; i++) { EngineHost.RunFrame(); Thread.Sleep(5); }
+            Assert.All(entries, e => Assert.Equal("[DE] " + e.Description, TranslationService.DisplayText(e)));
+            Assert.All(entries, e => Assert.Equal("DeepL", TranslationService.SourceOf(e)));
+
+            TranslationService.ShowOriginalMany(entries);
+            Assert.All(entries, e => Assert.Equal(e.Description, TranslationService.DisplayText(e)));
+            Plugin.DeepLKey.Value = "";
         }
 
         [Fact]
