@@ -27,12 +27,6 @@ namespace UltimateSCM.Translation
         /// <summary>Raised when a state or a cached text changed, so the panel redraws.</summary>
         public static event Action Changed;
 
-        /// <summary>
-        /// Makes the translator that a provider name stands for; null for "None" or an unknown
-        /// name. Replaceable, so a test can stand in its own translator.
-        /// </summary>
-        public static Func<string, ITranslator> ProviderFactory = MakeProvider;
-
         /// <summary>A provider that failed to answer is left out for this long.</summary>
         public const float PauseSeconds = 300f;
 
@@ -58,6 +52,7 @@ namespace UltimateSCM.Translation
 
         private static string CacheFile => Path.Combine(Plugin.DataDir, "translation_cache.json");
 
+        /// <summary>Makes the translator that a provider name stands for; null for "None" or an unknown name.</summary>
         private static ITranslator MakeProvider(string name)
         {
             switch (name)
@@ -97,7 +92,7 @@ namespace UltimateSCM.Translation
         {
             if (string.IsNullOrEmpty(name)) return "";
             if (!Labels.TryGetValue(name, out string label))
-                Labels[name] = label = ProviderFactory(name)?.Label ?? name;
+                Labels[name] = label = MakeProvider(name)?.Label ?? name;
             return label;
         }
 
@@ -171,7 +166,7 @@ namespace UltimateSCM.Translation
         {
             foreach (string name in new[] { "DeepL", "MyMemory" })
             {
-                ITranslator tr = ProviderFactory(name);
+                ITranslator tr = MakeProvider(name);
                 if (tr != null) Plugin.Instance.StartCoroutine(Test(tr));
             }
         }
@@ -320,7 +315,7 @@ namespace UltimateSCM.Translation
             var chain = new List<ITranslator>();
             foreach (string name in new[] { Plugin.TranslationProvider?.Value, Plugin.TranslationFallback?.Value }.Distinct())
             {
-                ITranslator tr = string.IsNullOrEmpty(name) ? null : ProviderFactory(name);
+                ITranslator tr = string.IsNullOrEmpty(name) ? null : MakeProvider(name);
                 if (tr != null) chain.Add(tr);
             }
             return chain;

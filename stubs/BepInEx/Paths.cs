@@ -13,7 +13,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
 
         static Paths()
         {
@@ -21,15 +20,13 @@ namespace BepInEx
         }
 
         /// <summary>
-        /// Sets the game folder; the loader's folders follow as dir/BepInEx, dir/BepInEx/config and
-        /// dir/BepInEx/plugins.
+        /// Sets the game folder; the loader's folders follow as dir/BepInEx and dir/BepInEx/config.
         /// </summary>
         public static void SetGameRoot(string dir)
         {
             GameRootPath = Path.GetFullPath(dir);
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
         }
     }
 }

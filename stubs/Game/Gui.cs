@@ -106,9 +106,7 @@ public class Menu : MonoBehaviour
             label.transform.SetParent(b.transform);
             label.AddComponent<Text>().text = names[i];
             if (names[i] == "Continue") button.onClick.AddListener(menu.Hide);
-            if (names[i] == "Settings") button.onClick.AddListener(() => System.Console.WriteLine("[game] settings"));
             if (names[i] == "Logout") button.onClick.AddListener(() => { menu.Hide(); Game.instance?.Logout(); });
-            if (names[i] == "Exit") button.onClick.AddListener(Application.Quit);
         }
         return menu;
     }

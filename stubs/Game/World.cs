@@ -38,11 +38,7 @@ public class Game : MonoBehaviour
 /// <summary>The world's objects; awakes once the world is there (on a client, after the handshake).</summary>
 public class ZNetScene : MonoBehaviour
 {
-    public static ZNetScene instance;
-
-    private void Awake() { instance = this; }
-
-    private void OnDestroy() { if (instance == this) instance = null; }
+    private void Awake() { }
 }
 
 /// <summary>A character; the one of this computer is m_localPlayer.</summary>
@@ -77,12 +73,6 @@ public class PlayerController : MonoBehaviour
 /// <summary>The camera: locks the cursor for mouse-look unless a menu is open.</summary>
 public class GameCamera : MonoBehaviour
 {
-    public static GameCamera instance;
-
-    private void Awake() { instance = this; }
-
-    private void OnDestroy() { if (instance == this) instance = null; }
-
     private void LateUpdate() => UpdateMouseCapture();
 
     [MethodImpl(MethodImplOptions.NoInlining)]

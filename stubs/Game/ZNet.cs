@@ -185,7 +185,6 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.FirstOrDefault(p => p.m_rpc == rpc);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server);
-    public long GetUID() => m_uid;
 
     /// <summary>Players in the world: on a server its ready peers and its own player; a client hears it from the server.</summary>
     public int GetNrOfPlayers() =>

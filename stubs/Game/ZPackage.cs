@@ -24,12 +24,8 @@ public class ZPackage
     }
 
     public void Write(int data) => _writer.Write(data);
-    public void Write(uint data) => _writer.Write(data);
     public void Write(long data) => _writer.Write(data);
     public void Write(bool data) => _writer.Write(data);
-    public void Write(byte data) => _writer.Write(data);
-    public void Write(float data) => _writer.Write(data);
-    public void Write(double data) => _writer.Write(data);
     public void Write(string data) => _writer.Write(data ?? "");
 
     public void Write(byte[] array)
@@ -42,12 +38,8 @@ public class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => _reader.ReadInt32();
-    public uint ReadUInt() => _reader.ReadUInt32();
     public long ReadLong() => _reader.ReadInt64();
     public bool ReadBool() => _reader.ReadBoolean();
-    public byte ReadByte() => _reader.ReadByte();
-    public float ReadSingle() => _reader.ReadSingle();
-    public double ReadDouble() => _reader.ReadDouble();
     public string ReadString() => _reader.ReadString();
 
     public byte[] ReadByteArray()
@@ -67,12 +59,4 @@ public class ZPackage
     }
 
     public void SetPos(int pos) => _stream.Position = pos;
-    public int GetPos() => (int)_stream.Position;
-    public int Size() => (int)_stream.Length;
-
-    public void Clear()
-    {
-        _stream.SetLength(0);
-        _stream.Position = 0;
-    }
 }

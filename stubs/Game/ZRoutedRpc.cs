@@ -78,28 +78,13 @@ public class ZRoutedRpc
 
     private static void WriteParameter(ZPackage pkg, object p)
     {
-        switch (p)
-        {
-            case ZPackage z: pkg.Write(z); break;
-            case string s: pkg.Write(s); break;
-            case int i: pkg.Write(i); break;
-            case long l: pkg.Write(l); break;
-            case bool b: pkg.Write(b); break;
-            case float f: pkg.Write(f); break;
-            case double d: pkg.Write(d); break;
-            default: throw new ArgumentException("Unsupported RPC parameter type " + p?.GetType());
-        }
+        if (p is ZPackage z) pkg.Write(z);
+        else throw new ArgumentException("Unsupported RPC parameter type " + p?.GetType());
     }
 
     private static object ReadParameter(ZPackage pkg, Type t)
     {
         if (t == typeof(ZPackage)) return pkg.ReadPackage();
-        if (t == typeof(string)) return pkg.ReadString();
-        if (t == typeof(int)) return pkg.ReadInt();
-        if (t == typeof(long)) return pkg.ReadLong();
-        if (t == typeof(bool)) return pkg.ReadBool();
-        if (t == typeof(float)) return pkg.ReadSingle();
-        if (t == typeof(double)) return pkg.ReadDouble();
         throw new ArgumentException("Unsupported RPC parameter type " + t);
     }
 }

@@ -107,8 +107,6 @@ public class ZRpc
 
     public ZRpc(ZSocket socket) { _socket = socket; }
 
-    public ZSocket GetSocket() => _socket;
-
     public void Register(string name, Action<ZRpc, ZPackage> f) => _functions[name] = f;
 
     public void Invoke(string method, ZPackage pkg)

@@ -55,7 +55,7 @@ namespace TranslationServer
 
         /// <summary>
         /// DeepL: {"text":[...],"target_lang":"DE"} with "Authorization: DeepL-Auth-Key KEY" gives
-        /// {"translations":[{"detected_source_language":"EN","text":"[DE] ..."}]}.
+        /// {"translations":[{"text":"[DE] ..."}]}.
         /// </summary>
         private static void DeepL(HttpListenerRequest req, HttpListenerResponse res)
         {
@@ -80,13 +80,13 @@ namespace TranslationServer
             }
             var translations = new List<object>();
             foreach(JsonElement text in texts.EnumerateArray())
-                translations.Add(new { detected_source_language = "EN", text = Mark(target, text.GetString()) });
+                translations.Add(new { text = Mark(target, text.GetString()) });
             Reply(res, 200, new { translations });
         }
 
         /// <summary>
         /// MyMemory: /get?q=TEXT&langpair=en|de[&de=EMAIL] gives
-        /// {"responseData":{"translatedText":"[DE] ...","match":1},"quotaFinished":false,"responseDetails":"","responseStatus":200};
+        /// {"responseData":{"translatedText":"[DE] ..."},"quotaFinished":false,"responseDetails":"","responseStatus":200};
         /// a bad request has its status and details in the same form.
         /// </summary>
         private static void MyMemory(HttpListenerRequest req, HttpListenerResponse res)
@@ -97,9 +97,9 @@ namespace TranslationServer
                 : pair.Length != 2 || !LangCode.IsMatch(pair[0]) || !LangCode.IsMatch(pair[1]) ? "INVALID LANGUAGE PAIR SPECIFIED"
                 : null;
             if(details != null)
-                Reply(res, 200, new { responseData = new { translatedText = details, match = 0 }, quotaFinished = false, responseDetails = details, responseStatus = 403 });
+                Reply(res, 200, new { responseData = new { translatedText = details }, quotaFinished = false, responseDetails = details, responseStatus = 403 });
             else
-                Reply(res, 200, new { responseData = new { translatedText = Mark(pair[1], q), match = 1 }, quotaFinished = false, responseDetails = "", responseStatus = 200 });
+                Reply(res, 200, new { responseData = new { translatedText = Mark(pair[1], q) }, quotaFinished = false, responseDetails = "", responseStatus = 200 });
         }
 
         private static string Mark(string lang, string text) => "[" + lang.ToUpperInvariant() + "] " + text;

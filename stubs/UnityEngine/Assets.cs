@@ -34,9 +34,8 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public int fontSize { get; private set; }
         /// <summary>Takes the first name; nothing is rendered here.</summary>
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
-            new Font { name = fontnames.Length > 0 ? fontnames[0] : "", fontSize = size };
+            new Font { name = fontnames.Length > 0 ? fontnames[0] : "" };
     }
 }

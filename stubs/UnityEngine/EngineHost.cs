@@ -52,8 +52,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void EnabledChanged(MonoBehaviour mb, bool enabled) => Send(mb, enabled ? "OnEnable" : "OnDisable");
-
         internal static void DestroyNow(Object obj)
         {
             if (ReferenceEquals(obj, null) || obj.destroyed) return;
@@ -92,7 +90,6 @@ namespace UnityEngine
             MethodInfo m = FindMessage(mb.GetType(), message);
             if (m == null) return null;
             try { return m.Invoke(mb, null); }
-            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { return null; }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return null; }
         }
 
@@ -129,8 +126,7 @@ namespace UnityEngine
                 if (y is IEnumerator nested) { c.stack.Push(nested); continue; }
                 c.waitFor = y;
                 c.frame = Time.frameCount;
-                if (y is WaitForSeconds ws) c.waitUntil = Time.time + ws.seconds;
-                else if (y is WaitForSecondsRealtime wr) c.waitUntil = Time.Now + wr.waitTime;
+                if (y is WaitForSecondsRealtime wr) c.waitUntil = Time.Now + wr.waitTime;
                 return;
             }
         }
@@ -141,7 +137,6 @@ namespace UnityEngine
             if (w == null) return c.frame == 0 || Time.frameCount > c.frame;
             switch (w)
             {
-                case WaitForSeconds _: if (Time.time < c.waitUntil) return false; break;
                 case WaitForSecondsRealtime _: if (Time.Now < c.waitUntil) return false; break;
                 case AsyncOperation op: if (!op.isDone) return false; break;
                 case Coroutine other: if (!other.done) return false; break;

@@ -57,7 +57,6 @@ namespace UnityEngine
                 if (mb.destroyed || !mb.isActiveAndEnabled) continue;
                 GUI.enabled = true;
                 GUI.color = Color.white;
-                GUI.changed = false;
                 GUI.matrix = Matrix4x4.identity;
                 nextName = null;
                 EngineHost.SendOnGUI(mb);
@@ -76,7 +75,6 @@ namespace UnityEngine
             {
                 _action = null;
                 Event.current.Use();
-                GUI.changed = true;
                 if (a == "type") { focusIndex = index; focusName = name; }
                 return (a, arg);
             }
@@ -84,15 +82,12 @@ namespace UnityEngine
         }
 
         private static bool Accepts(string kind, string action) =>
-            action == "click" ? kind == "button" || kind == "toggle"
-            : action == "type" ? kind == "textfield" || kind == "textarea" || kind == "passwordfield"
+            action == "click" ? kind == "button"
+            : action == "type" ? kind == "textfield" || kind == "textarea"
             : action == "pick" ? kind == "toolbar" || kind == "selectiongrid"
             : kind == "slider";
 
     }
-
-    /// <summary>Thrown by GUIUtility.ExitGUI to end an OnGUI pass; the engine swallows it.</summary>
-    public class ExitGUIException : Exception { }
 
     public sealed class GUILayoutOption
     {
@@ -106,7 +101,6 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public string tooltip { get; set; } = "";
         public static GUIContent none => new GUIContent("");
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
     }
@@ -187,11 +181,8 @@ namespace UnityEngine
     /// <summary>Fixed-position drawing. Each control returns what the scripted input of this pass gives it.</summary>
     public static class GUI
     {
-        public delegate void WindowFunction(int id);
-
         public static GUISkin skin { get; set; } = new GUISkin();
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
         public static Color color { get; set; } = Color.white;
         /// <summary>The tooltip of the control under the mouse; the mouse is never over a control here.</summary>
         public static string tooltip { get; set; } = "";
@@ -227,19 +218,9 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image) { }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-        {
-            GUIHost.Control("window", text, null, null);
-            func(id);
-            return clientRect;
-        }
-
         internal static void DoLabel(GUIContent content) => GUIHost.Control("label", content?.text, content?.tooltip, null);
 
         internal static bool DoButton(GUIContent content) => GUIHost.Control("button", content?.text, content?.tooltip, null)?.action == "click";
-
-        internal static bool DoToggle(bool value, GUIContent content) =>
-            GUIHost.Control("toggle", content?.text, content?.tooltip, value ? "on" : "off")?.action == "click" ? !value : value;
 
         internal static string DoText(string kind, string text)
         {
@@ -278,19 +259,13 @@ namespace UnityEngine
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1 : 0);
 
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(new GUIContent(text));
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.DoLabel(content);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoLabel(content);
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text));
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(new GUIContent(text));
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.DoButton(content);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(content);
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.DoToggle(value, new GUIContent(text));
-
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.DoText("textfield", text);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoText("textfield", text);
         public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoText("textarea", text);
 
@@ -312,22 +287,14 @@ namespace UnityEngine
         public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) =>
-            GUI.Window(id, screenRect, func, text);
     }
 
     public static class GUIUtility
     {
         /// <summary>Index + 1 of the focused text control, or 0.</summary>
-        public static int keyboardControl
-        {
-            get => GUIHost.focusIndex + 1;
-            set { GUIHost.focusIndex = value - 1; if (value == 0) GUIHost.focusName = null; }
-        }
+        public static int keyboardControl => GUIHost.focusIndex + 1;
         /// <summary>The clipboard; kept in memory.</summary>
         public static string systemCopyBuffer { get; set; } = "";
-        public static void ExitGUI() => throw new ExitGUIException();
     }
 
     /// <summary>Nothing is laid out; rects are nominal.</summary>

@@ -16,7 +16,6 @@ namespace UnityEngine
         /// <summary>The type before Use().</summary>
         public EventType rawType { get; private set; }
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public bool control { get; set; }
         public bool shift { get; set; }
         public bool alt { get; set; }
@@ -41,7 +40,7 @@ namespace UnityEngine
     {
         private static readonly List<(KeyCode key, bool control, bool shift, bool alt)> QueuedKeys = new List<(KeyCode, bool, bool, bool)>();
         private static readonly List<(Vector2 from, Vector2 to)> QueuedDrags = new List<(Vector2, Vector2)>();
-        private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Held = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Held = new HashSet<KeyCode>();
         /// <summary>The GUI events of this frame, in order.</summary>
         internal static readonly List<Event> FrameEvents = new List<Event>();
         private static Vector2 _mouse = new Vector2(-1000, -1000);
@@ -59,16 +58,11 @@ namespace UnityEngine
                 if (k.control) Held.Add(KeyCode.LeftControl);
                 if (k.shift) Held.Add(KeyCode.LeftShift);
                 if (k.alt) Held.Add(KeyCode.LeftAlt);
-                int code = (int)k.key;
-                char ch = code >= 32 && code < 127 ? (char)code : k.key == KeyCode.Return || k.key == KeyCode.KeypadEnter ? '\n' : '\0';
-                if (k.shift && ch >= 'a' && ch <= 'z') ch = char.ToUpperInvariant(ch);
-                FrameEvents.Add(new Event(EventType.KeyDown) { keyCode = k.key, character = ch, control = k.control, shift = k.shift, alt = k.alt });
+                FrameEvents.Add(new Event(EventType.KeyDown) { keyCode = k.key, control = k.control, shift = k.shift, alt = k.alt });
             }
             QueuedKeys.Clear();
             foreach (var d in QueuedDrags)
             {
-                Down.Add(KeyCode.Mouse0);
-                Up.Add(KeyCode.Mouse0);
                 _mouse = d.from;
                 FrameEvents.Add(Mouse(EventType.MouseDown, d.from));
                 FrameEvents.Add(Mouse(EventType.MouseDrag, d.to));
@@ -82,20 +76,12 @@ namespace UnityEngine
 
         internal static void EndFrame()
         {
-            Up.Clear();
-            Up.UnionWith(Down);
-            Up.Remove(KeyCode.Mouse0);
             Down.Clear();
             Held.Clear();
         }
 
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool anyKeyDown => Down.Count > 0;
-        public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => Down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
         /// <summary>Where the host's last drag moved the mouse (GUI coordinates, off screen before any).</summary>
         public static Vector3 mousePosition => _mouse;
     }

@@ -5,22 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>A component that can be switched on and off.</summary>
+    /// <summary>A component that is enabled; it runs while its object is active.</summary>
     public class Behaviour : Component
     {
-        private bool _enabled = true;
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (this is MonoBehaviour mb && gameObject != null && gameObject.activeInHierarchy)
-                    EngineHost.EnabledChanged(mb, value);
-            }
-        }
-        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
+        public bool enabled { get; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     /// <summary>Base of scripts. The engine calls their messages (Awake, Start, Update, OnGUI, ...) by name.</summary>
@@ -44,7 +33,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; coroutines.Remove(routine); } }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines) c.done = true; coroutines.Clear(); }
     }
 
@@ -66,13 +54,6 @@ namespace UnityEngine
             this.owner = owner;
             stack.Push(routine);
         }
-    }
-
-    /// <summary>Waits the given seconds of game time (the real clock here).</summary>
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
     /// <summary>Waits the given seconds of real time.</summary>

@@ -16,7 +16,6 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         private static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
-        public static implicit operator bool(Object o) => Alive(o);
         public static bool operator ==(Object a, Object b)
         {
             bool la = Alive(a), lb = Alive(b);
@@ -31,7 +30,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) { if (Alive(obj)) EngineHost.pendingDestroy.Add(obj); }
         public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
         /// <summary>Clones a GameObject (or a component's GameObject) with its children and components.</summary>
         public static Object Instantiate(Object original, Transform parent)
@@ -99,7 +97,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -134,8 +131,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -160,7 +155,6 @@ namespace UnityEngine
         public override string name { get => gameObject?.name; set { if (gameObject != null) gameObject.name = value; } }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
@@ -171,9 +165,7 @@ namespace UnityEngine
         internal Transform _parent;
         internal List<Transform> children = new List<Transform>();
 
-        public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
+        public Transform parent => _parent;
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -191,18 +183,6 @@ namespace UnityEngine
             if (_parent == null) return;
             _parent.children.Remove(this);
             _parent.children.Insert(Math.Max(0, Math.Min(index, _parent.children.Count)), this);
-        }
-
-        /// <summary>Finds a child by name, or by a path of names separated by '/'.</summary>
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                t = t.children.FirstOrDefault(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
         }
     }
 

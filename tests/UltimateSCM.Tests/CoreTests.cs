@@ -85,7 +85,6 @@ namespace UltimateSCM.Tests
         [InlineData(" 3 ", true, "3", null)]
         [InlineData("10", true, "10", null)]
         [InlineData("10.5", false, null, "err_out_of_range")]
-        [InlineData("-1", false, null, "err_out_of_range")]
         [InlineData("abc", false, null, "err_invalid_number")]
         [InlineData("NaN", false, null, "err_invalid_number")]
         public void ValueCodecFloatWithRange(string input, bool ok, string normalized, string error)

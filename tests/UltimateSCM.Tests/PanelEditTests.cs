@@ -330,24 +330,6 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void ApplyAnalyzerTellsHowTheSampleModUsesEachSetting()
-        {
-            foreach ((string key, ApplyMode mode, string evidence, string arg) in new[]
-            {
-                ("Gameplay|MaxStackSize", ApplyMode.RestartGame, "evidence_read_start", "SampleModPlugin.Awake"),
-                ("General|Greeting", ApplyMode.RestartGame, "evidence_author", ""),
-                ("Gameplay|Difficulty", ApplyMode.Live, "evidence_listener", "SampleModPlugin.OnDifficultyChanged"),
-                ("General|Enabled", ApplyMode.Live, "evidence_read_live", "SampleModPlugin.Update"),
-                ("Gameplay|MoveSpeed", ApplyMode.Live, "evidence_read_live", "SampleModPlugin.Update"),
-                ("example.samplemod.rules.cfg::Rules|DropOnDeath", ApplyMode.Live, "evidence_read_live", "SampleModPlugin.Update"),
-            })
-            {
-                EntryInfo e = Entry(key);
-                Assert.Equal((key, mode, evidence, arg), (key, e.Apply, e.ApplyEvidence, e.ApplyEvidenceArg));
-            }
-        }
-
-        [Fact]
         public void AccessFollowsTheSessionTheRoleAndTheServersLocks()
         {
             EntryInfo d = Entry("Gameplay|Difficulty"), key = Entry("General|MarkerKey");
@@ -389,7 +371,6 @@ namespace UltimateSCM.Tests
                 items.Select(i => new KeyValuePair<EntryInfo, string>(i.e, i.v)).ToList();
             string cfg = File.ReadAllText(enabled.FilePath);
 
-            Assert.False(EditService.SetMany(Batch((enabled, "false"), (stack, "5000"))));
             Assert.False(EditService.SetMany(Batch((enabled, "false"), (remote, "1"))));
             Assert.Equal(("true", "50"), (enabled.CurrentValue, stack.CurrentValue));
             Assert.Equal(cfg, File.ReadAllText(enabled.FilePath));

@@ -247,6 +247,7 @@ namespace UltimateSCM.Tests
             {
                 ("Gameplay|Difficulty", "Live", "The mod reacts when it changes (SampleModPlugin.OnDifficultyChanged)."),
                 ("Gameplay|HintChannels", "Live", "Read during play by SampleModPlugin.Update."),
+                ("example.samplemod.rules.cfg::Rules|DropOnDeath", "Live", "Read during play by SampleModPlugin.Update."),
                 ("Gameplay|MaxStackSize", "Restart", "Read only when the game starts, by SampleModPlugin.Awake."),
                 ("General|Greeting", "Restart", "The mod's author says so."),
             })

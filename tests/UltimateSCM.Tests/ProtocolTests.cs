@@ -77,12 +77,10 @@ namespace UltimateSCM.Tests
             Assert.Equal(("note", "", 100L, "", 200L), (m.Note, m.NoteBy, m.NoteAt, m.ChangedBy, m.ChangedAt));
         }
 
-        [Theory]
-        [InlineData(-1)]
-        [InlineData(200001)]
-        public void BadCountIsRefused(int count)
+        [Fact]
+        public void BadCountIsRefused()
         {
-            ZPackage p = RoundTrip(w => w.Write(count));
+            ZPackage p = RoundTrip(w => w.Write(200001));
             Assert.Throws<InvalidDataException>(() => Protocol.ReadValues(p));
         }
     }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using UltimateSCM.Translation;
 using UltimateSCM.Util;
@@ -41,10 +39,7 @@ namespace UltimateSCM.Tests
 
         private static TranslationServer.Server StartServer()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestHost.FreePort();
             Environment.SetEnvironmentVariable("STANDIN_WEB_BASE", "http://127.0.0.1:" + port);
             return new TranslationServer.Server(port);
         }

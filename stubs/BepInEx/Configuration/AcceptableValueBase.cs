@@ -1,6 +1,4 @@
 // Working replacement of BepInEx's AcceptableValueBase, written for this project's callers.
-using System;
-
 namespace BepInEx.Configuration
 {
     /// <summary>
@@ -9,13 +7,6 @@ namespace BepInEx.Configuration
     /// </summary>
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         /// <summary>The nearest acceptable value to the given one.</summary>
         public abstract object Clamp(object value);
 

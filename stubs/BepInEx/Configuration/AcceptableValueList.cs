@@ -11,7 +11,7 @@ namespace BepInEx.Configuration
     {
         public virtual T[] AcceptableValues { get; }
 
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
             if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
             AcceptableValues = acceptableValues;

@@ -56,7 +56,5 @@ namespace BepInEx.Configuration
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
         public override bool Equals(object obj) => obj is KeyboardShortcut k && Equals(k);
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 31 + (int)k);
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
     }
 }

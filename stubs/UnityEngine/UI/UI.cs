@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     {
         private List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (UnityAction a in _listeners.ToArray()) a(); }
 
         /// <summary>A copy with the same listeners, for Instantiate.</summary>
