@@ -13,9 +13,10 @@ namespace SyncedMod
 
     /// <summary>
     /// A second mod of the game's world, laid out only on request (the host's --plugins option): a
-    /// season that applies when the player enters a world, a loot rate marked admin-only, and a
-    /// level the mod keeps in step with the server by itself: while the player is in a server's
-    /// world it holds the level it had there, putting back at once any other value set locally.
+    /// season that applies when the player enters a world, a loot rate marked admin-only, the secret
+    /// address of a webhook that world events go to, and a level the mod keeps in step with the
+    /// server by itself: while the player is in a server's world it holds the level it had there,
+    /// putting back at once any other value set locally.
     /// </summary>
     [BepInPlugin("example.syncedmod", "Synced Mod", "1.0.0")]
     public class SyncedModPlugin : BaseUnityPlugin
@@ -23,6 +24,7 @@ namespace SyncedMod
         private ConfigEntry<int> _level;
         private ConfigEntry<float> _lootRate;
         private ConfigEntry<string> _season;
+        private ConfigEntry<string> _eventWebhook;
         private int _held;
         private bool _holding;
 
@@ -35,6 +37,8 @@ namespace SyncedMod
                 new ConfigDescription("Level of the mod's creatures.", new AcceptableValueRange<int>(1, 10)));
             _season = Config.Bind("World", "Season", "Summer",
                 new ConfigDescription("Season of the world, set as you enter it.", null, "scm:relog"));
+            _eventWebhook = Config.Bind("World", "EventWebhook", "",
+                "Address of the webhook that world events are posted to. Keep it secret.");
             _level.SettingChanged += OnLevelChanged;
         }
 

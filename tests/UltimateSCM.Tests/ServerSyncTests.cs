@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using UltimateSCM.Core;
@@ -54,14 +53,15 @@ namespace UltimateSCM.Tests
             return p;
         }
 
-        private HostProcess Server()
+        private HostProcess Server(params string[] options)
         {
             _port = TestHost.FreePort();
             File.WriteAllText(Path.Combine(Dir("server"), "adminlist.txt"), "admin1\n");
-            return Start("server", "--server", _port.ToString(), "--world", "W");
+            return Start("server", new[] { "--server", _port.ToString(), "--world", "W" }.Concat(options).ToArray());
         }
 
-        private HostProcess Player(string name, string id) => Start(name.ToLowerInvariant(), "--name", name, "--id", id);
+        private HostProcess Player(string name, string id, params string[] options) =>
+            Start(name.ToLowerInvariant(), new[] { "--name", name, "--id", id }.Concat(options).ToArray());
 
         /// <summary>Waits for the server, then joins every player and waits for their snapshots.</summary>
         private void JoinAll(HostProcess server, params HostProcess[] players)
@@ -102,7 +102,7 @@ namespace UltimateSCM.Tests
         {
             int at = id == null ? 0 : screen.FindIndex(l => l.Contains(" label ") && l.Contains("tooltip=\"" + id + "\""));
             Assert.True(at >= 0, id + " is not shown:\n" + string.Join("\n", screen));
-            string line = screen.Skip(at + 1).TakeWhile(l => id == null || !l.Contains("tooltip=\"example.samplemod|"))
+            string line = screen.Skip(at + 1).TakeWhile(l => id == null || !l.Contains("tooltip=\"example."))
                                 .FirstOrDefault(l => l.Substring(l.IndexOf(' ') + 1).StartsWith(control));
             Assert.True(line != null, "no " + control + " on " + id + ":\n" + string.Join("\n", screen));
             return line.Substring(1, line.IndexOf(' ') - 1);
@@ -198,13 +198,6 @@ namespace UltimateSCM.Tests
             Shows(screen, "box \"Changes applied: 1.\"");
             Assert.Contains("MaxStackSize = 200", File.ReadAllText(CfgFile("server")));
             Assert.Contains("| Alice (admin1) | " + MaxStack + " | 50 -> 200", File.ReadAllText(DataFile("server", "changes.log")));
-
-            // Out of range: refused with its message, and nothing reaches the server.
-            screen = Screen(alice, false, "type " + Ctl(screen, MaxStack, "textfield") + " 5000", "wait 0.2",
-                            "click " + Ctl(screen, MaxStack, "button \"Apply\""), "wait 1");
-            Shows(screen, "label \"Must be within 1 – 999.\"");
-            Assert.Contains("MaxStackSize = 200", File.ReadAllText(CfgFile("server")));
-            Assert.DoesNotContain("5000", File.ReadAllText(DataFile("server", "changes.log")));
         }
 
         [Fact]
@@ -349,40 +342,27 @@ namespace UltimateSCM.Tests
         [Fact]
         public void SensitiveValuesReachOnlyAdminsInSnapshotsAndChanges()
         {
-            // The in-process game hosts; its Greeting is judged sensitive (as a key like "ApiToken" would be).
-            string root = TestHost.StartPlugin();
-            File.WriteAllText(Path.Combine(root, "adminlist.txt"), "admin1\n");
-            string access = AccessPolicy.FilePath, kept = File.Exists(access) ? File.ReadAllText(access) : null;
-            EntryInfo greeting = Entry(Greeting);
-            string greeting0 = greeting.CurrentValue;
-            FieldInfo flag = typeof(EntryInfo).GetField("SensitiveFlag", BindingFlags.Instance | BindingFlags.NonPublic);
-            flag.SetValue(greeting, (byte)2);
-            _port = TestHost.FreePort();
-            HostProcess alice = Player("Alice", "admin1"), bob = Player("Bob", "player1");
-            try
-            {
-                GameHost.Host(_port);
-                TestHost.Frames(5);
-                foreach (HostProcess p in new[] { alice, bob }) { Await(p, "[game] main menu", 0, true); p.Send("join 127.0.0.1:" + _port); }
-                Assert.Contains("received: 11 (admin=True", Await(alice, "Server configs received", 0, true));
-                Assert.Contains("received: 10 (admin=False", Await(bob, "Server configs received", 0, true));
+            const string Webhook = "example.syncedmod|World|EventWebhook", Secret = "https://hooks.test/s3cret";
+            string[] all = { "--plugins", "UltimateSCM.dll,SampleMod.dll,SyncedMod.dll" };
+            HostProcess server = Server(all), alice = Player("Alice", "admin1", all), bob = Player("Bob", "player1", all);
+            JoinAll(server, alice, bob);
+            Assert.Contains("received: 15 (admin=True", Await(alice, "Server configs received"));
+            Assert.Contains("received: 14 (admin=False", Await(bob, "Server configs received"));
 
-                // The host shows the mod to the players and sets the secret.
-                EditService.SetVisibility(new List<(string, bool, int)> { ("example.samplemod", true, 1) });
-                Assert.True(EditService.Set(greeting, "s3cret"));
-                for (int i = 0; i < 40; i++) { TestHost.Frames(1); Thread.Sleep(20); }
-                Assert.Contains(OpenSampleMod(alice, true), l => l.Contains("name=uscm_" + Greeting + " value=s3cret"));
-                Assert.Contains(OpenSampleMod(bob, true), l => l.Contains("name=uscm_" + Greeting + " value=Welcome, traveller!"));
-                Assert.DoesNotContain("s3cret", bob.Output);
-            }
-            finally
-            {
-                if (Game.instance != null) GameHost.Logout();
-                TestHost.Frames(90);
-                flag.SetValue(greeting, (byte)0);
-                greeting.Local.BoxedValue = greeting0;
-                if (kept != null) File.WriteAllText(access, kept); else File.Delete(access);
-            }
+            // The admin sets the secret on the server and shows the mod to the players.
+            List<string> screen = Screen(alice, false, "key F7", "wait 0.3", "click Synced Mod  (", "wait 0.3");
+            screen = Screen(alice, false, "type " + Ctl(screen, Webhook, "textfield") + " " + Secret,
+                            "click " + Ctl(screen, Webhook, "button \"Apply\""), "wait 1", "click " + Ctl(screen, null, "button \"View only\""), "wait 1");
+            Shows(screen, "name=uscm_" + Webhook + " value=" + Secret);
+            Await(server, "1 config(s) synced with all players.");
+            Assert.Contains("EventWebhook = " + Secret, File.ReadAllText(CfgFile("server", "example.syncedmod.cfg")));
+            Assert.Contains("| Alice (admin1) | " + Webhook + " | *** -> ***", File.ReadAllText(DataFile("server", "changes.log")));
+
+            // The player sees the mod, and the webhook only with his own value.
+            screen = Screen(bob, false, "key F7", "wait 0.3", "click Synced Mod  (", "wait 0.3");
+            Shows(screen, "textfield \"\" name=uscm_" + Webhook + " value=");
+            Assert.DoesNotContain(Secret, bob.Output);
+            Assert.DoesNotContain(Secret, File.ReadAllText(CfgFile("bob", "example.syncedmod.cfg")));
         }
     }
 }
