@@ -31,7 +31,7 @@ namespace UltimateSCM.Core
                     normalized = b ? "true" : "false"; return true;
                 case EditorKind.Int:
                 case EditorKind.Float:
-                    if (!TryParseNumber(input, out var d)) { errorKey = "err_invalid_number"; return false; }
+                    if (!TryParseNumber(input, out var d) || double.IsNaN(d) || double.IsInfinity(d)) { errorKey = "err_invalid_number"; return false; }
                     // "3.0" passes and is stored as "3"; "3.5" is refused.
                     if (e.Kind == EditorKind.Int && Math.Abs(d - Math.Round(d)) > 1e-9) { errorKey = "err_invalid_integer"; return false; }
                     // Bounds allow 1e-9 of slack, so rounding noise on a boundary value is not

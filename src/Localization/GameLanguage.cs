@@ -80,16 +80,17 @@ namespace UltimateSCM.Localization
             if (string.IsNullOrWhiteSpace(nameOrCode)) return English;
             nameOrCode = nameOrCode.Trim();
 
-            // Matches the canonical name first, then the exact ISO code, case-insensitively: "de"
-            // and "PT-br" give German and Portuguese_Brazilian.
+            // Matches the canonical name first, then the exact ISO code, case-insensitively and with
+            // "_" read as "-": "de", "PT-br" and "pt_PT" give German, Portuguese_Brazilian and
+            // Portuguese_European.
             foreach (var kv in Map)
                 if (kv.Key.Equals(nameOrCode, StringComparison.OrdinalIgnoreCase)) return kv.Key;
-                else if (kv.Value.Iso.Equals(nameOrCode, StringComparison.OrdinalIgnoreCase)) return kv.Key;
+                else if (kv.Value.Iso.Equals(nameOrCode.Replace('_', '-'), StringComparison.OrdinalIgnoreCase)) return kv.Key;
 
             // Maybe a full iso like "pt-br" or "zh-cn".
             string basePart = nameOrCode.Split(new[] { '-', '_' })[0];
             // pt and zh are the only bases shared by two entries, so any form not matched above
-            // (bare "pt", "pt_PT", "zh_TW") is pinned here. That keeps the first-match search
+            // (bare "pt", "pt-AO", "zh-HK") is pinned here. That keeps the first-match search
             // below unambiguous.
             if (basePart.Equals("pt", StringComparison.OrdinalIgnoreCase)) return "Portuguese_Brazilian";
             if (basePart.Equals("zh", StringComparison.OrdinalIgnoreCase)) return "Chinese";

@@ -251,11 +251,12 @@ namespace UltimateSCM.Net
             }
 
             var hostExempt = new List<KeyValuePair<string, string>>();
+            var local = new List<(EntryInfo entry, string value)>();
             foreach (var (e, value) in prepared)
             {
-                // OldValue is the local CurrentValue even for a change that goes to the server;
-                // that is what Undo restores.
-                changes.Add(new ChangeHistory.Change { Id = e.Id, OldValue = e.CurrentValue, NewValue = value });
+                // OldValue is the value the change replaces, the server's for a change that goes to
+                // the server; that is what Undo restores.
+                changes.Add(new ChangeHistory.Change { Id = e.Id, OldValue = GoesToServer(e) ? SyncClient.ServerValueOf(e) ?? e.CurrentValue : e.CurrentValue, NewValue = value });
 
                 // The host in SYNCED plays with its own configuration. Its copy is whatever it writes — the
                 // clients receive the server's values, and the exempt switches they keep locally — so a
@@ -264,19 +265,22 @@ namespace UltimateSCM.Net
                     hostExempt.Add(new KeyValuePair<string, string>(e.Id, value));
                 else if (GoesToServer(e))
                     toServer.Add(new KeyValuePair<string, string>(e.Id, value));
-                else if (ApplyLocalAndPersist(e, value))
-                    applied++;
+                else
+                    local.Add((e, value));
             }
 
             if (hostExempt.Count > 0)
             {
                 string host = HostName();
                 var r = SyncServer.ApplyEdits(hostExempt, host + " (host)", host);
-                // A refusal returns before the history push, so nothing from this call can be
-                // undone.
+                // A refusal returns before any local value is written or the history is pushed, so
+                // nothing from this call is left half applied.
                 if (!r.ok) { Notify?.Invoke(r.errorKey, r.arg, true); return false; }
                 applied += hostExempt.Count;
             }
+            foreach (var (e, value) in local)
+                if (ApplyLocalAndPersist(e, value))
+                    applied++;
 
             if (toServer.Count > 0)
             {

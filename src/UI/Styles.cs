@@ -261,10 +261,14 @@ namespace UltimateSCM.UI
             return s;
         }
 
+        /// <summary>One texture per colour, reused by every rebuild so none is left behind.</summary>
+        private static readonly Dictionary<Color, Texture2D> Textures = new Dictionary<Color, Texture2D>();
+
         private static Texture2D Tex(Color c)
         {
+            if (Textures.TryGetValue(c, out Texture2D made) && made != null) return made;
             // A 1x1 texture that IMGUI stretches over the whole element.
-            var t = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            var t = Textures[c] = new Texture2D(1, 1, TextureFormat.RGBA32, false);
             // Same flags as the font, so the textures outlive scene loads.
             t.hideFlags = HideFlags.HideAndDontSave;
             t.SetPixel(0, 0, c);

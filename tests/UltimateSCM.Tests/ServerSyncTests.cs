@@ -190,7 +190,10 @@ namespace UltimateSCM.Tests
         [Fact]
         public void Job20_AdminEditsServerValuesFromAPlayersPanel()
         {
-            HostProcess server = Server(), alice = Player("Alice", "admin1");
+            const string LootRate = "example.syncedmod|World|LootRate";
+            string[] all = { "--plugins", "UltimateSCM.dll,SampleMod.dll,SyncedMod.dll" };
+            Cfg("server", "example.syncedmod.cfg", "World", "LootRate = 2");
+            HostProcess server = Server(all), alice = Player("Alice", "admin1", all);
             JoinAll(server, alice);
             List<string> screen = OpenSampleMod(alice);
             screen = Screen(alice, false, "type " + Ctl(screen, MaxStack, "textfield") + " 200", "wait 0.2",
@@ -198,6 +201,13 @@ namespace UltimateSCM.Tests
             Shows(screen, "box \"Changes applied: 1.\"");
             Assert.Contains("MaxStackSize = 200", File.ReadAllText(CfgFile("server")));
             Assert.Contains("| Alice (admin1) | " + MaxStack + " | 50 -> 200", File.ReadAllText(DataFile("server", "changes.log")));
+
+            // Undo gives the server back its own value of a rate another mod syncs, not Alice's local 1.
+            screen = Screen(alice, false, "click Synced Mod  (", "wait 0.3");
+            Screen(alice, false, "type " + Ctl(screen, LootRate, "textfield") + " 3", "wait 0.2",
+                   "click " + Ctl(screen, LootRate, "button \"Apply\""), "wait 1", "click Undo", "wait 1");
+            Assert.Contains("| Alice (admin1) | " + LootRate + " | 2 -> 3", File.ReadAllText(DataFile("server", "changes.log")));
+            Assert.Contains("| Alice (admin1) | " + LootRate + " | 3 -> 2", File.ReadAllText(DataFile("server", "changes.log")));
         }
 
         [Fact]
