@@ -200,7 +200,7 @@ namespace UltimateSCM.Net
             // Normalize everything first, so a bad value anywhere stops the whole thing before any of
             // it is applied — never half a fix. Values a preset or an ini copy produced ("true", "1",
             // " 100 ") are settled against the declared type on the way in.
-            var prepared = new List<(EntryInfo entry, string value)>();
+            var prepared = new List<(EntryInfo entry, string value, string old)>();
             // The first refused or invalid item ends the call before anything is applied or
             // recorded.
             foreach (var it in items)
@@ -224,7 +224,7 @@ namespace UltimateSCM.Net
                 // the local one stands in.
                 if (value == wouldReplace)
                     continue;
-                prepared.Add((e, value));
+                prepared.Add((e, value, wouldReplace));
             }
 
             // All no-ops: reported as success, and nothing goes into the undo history.
@@ -252,11 +252,11 @@ namespace UltimateSCM.Net
 
             var hostExempt = new List<KeyValuePair<string, string>>();
             var local = new List<(EntryInfo entry, string value)>();
-            foreach (var (e, value) in prepared)
+            foreach (var (e, value, old) in prepared)
             {
                 // OldValue is the value the change replaces, the server's for a change that goes to
                 // the server; that is what Undo restores.
-                changes.Add(new ChangeHistory.Change { Id = e.Id, OldValue = GoesToServer(e) ? SyncClient.ServerValueOf(e) ?? e.CurrentValue : e.CurrentValue, NewValue = value });
+                changes.Add(new ChangeHistory.Change { Id = e.Id, OldValue = old, NewValue = value });
 
                 // The host in SYNCED plays with its own configuration. Its copy is whatever it writes — the
                 // clients receive the server's values, and the exempt switches they keep locally — so a
