@@ -114,7 +114,7 @@ namespace UltimateSCM.Core
                 try { cfg = plugin.Config; } catch { continue; }
                 if (cfg == null) continue;
                 // Own entries are localized, and extra files are never searched for this mod.
-                bool isOwn = info.Metadata.GUID == "Cynotix.UltimateSCM";
+                bool isOwn = info.Metadata.GUID == Plugin.PluginGuid;
                 string myExternal = null;
                 bool externalComputed = false;
                 if (!Unchanged(cfg))

@@ -287,7 +287,7 @@ namespace UltimateSCM.Net
                 var pkg = Net.Protocol.Pack(p => Net.Protocol.WriteValues(p, toServer));
                 // The server answers each value through USCM_Result, which Init turns into
                 // notifications.
-                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.ServerPeerId(), "USCM_Edit", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.ServerPeerId(), Protocol.Edit, pkg);
                 // Predict it locally: the original value comes back in the answer, and if the server
                 // refuses the file is rewritten — the change is never left half applied by a guess.
                 SyncClient.MarkSeen(toServer);
@@ -379,7 +379,7 @@ namespace UltimateSCM.Net
                 return;
             }
             var pkg = Protocol.Pack(w => WriteAccess(w, ops));
-            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.ServerPeerId(), "USCM_SetAccess", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.ServerPeerId(), Protocol.SetAccess, pkg);
         }
 
         private static void WriteAccess(ZPackage p, List<(string id, bool exclude, int version)> ops)
@@ -453,7 +453,7 @@ namespace UltimateSCM.Net
 
             string id = e.Id;
             var p = Protocol.Pack(w => { w.Write(id); w.Write(text); });
-            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.ServerPeerId(), "USCM_SetNote", p);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.ServerPeerId(), Protocol.SetNote, p);
         }
     }
 }

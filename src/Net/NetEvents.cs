@@ -38,17 +38,17 @@ namespace UltimateSCM.Net
             if (rpc == null) return;
 
             // Both sides register the same names: each end simply ignores the RPCs meant for the other.
-            rpc.Register<ZPackage>("USCM_Request", Guard("USCM_Request", SyncServer.RPC_Request));
-            rpc.Register<ZPackage>("USCM_Edit", Guard("USCM_Edit", SyncServer.RPC_Edit));
-            rpc.Register<ZPackage>("USCM_SetAccess", Guard("USCM_SetAccess", SyncServer.RPC_SetAccess));
-            rpc.Register<ZPackage>("USCM_SetNote", Guard("USCM_SetNote", SyncServer.RPC_SetNote));
+            rpc.Register<ZPackage>(Protocol.Request, Guard(Protocol.Request, SyncServer.RPC_Request));
+            rpc.Register<ZPackage>(Protocol.Edit, Guard(Protocol.Edit, SyncServer.RPC_Edit));
+            rpc.Register<ZPackage>(Protocol.SetAccess, Guard(Protocol.SetAccess, SyncServer.RPC_SetAccess));
+            rpc.Register<ZPackage>(Protocol.SetNote, Guard(Protocol.SetNote, SyncServer.RPC_SetNote));
 
-            rpc.Register<ZPackage>("USCM_Snapshot", Guard("USCM_Snapshot", SyncClient.RPC_Snapshot));
-            rpc.Register<ZPackage>("USCM_Values", Guard("USCM_Values", SyncClient.RPC_Values));
-            rpc.Register<ZPackage>("USCM_Access", Guard("USCM_Access", SyncClient.RPC_Access));
-            rpc.Register<ZPackage>("USCM_Result", Guard("USCM_Result", SyncClient.RPC_Result));
-            rpc.Register<ZPackage>("USCM_Pending", Guard("USCM_Pending", SyncClient.RPC_Pending));
-            rpc.Register<ZPackage>("USCM_Meta", Guard("USCM_Meta", SyncClient.RPC_Meta));
+            rpc.Register<ZPackage>(Protocol.Snapshot, Guard(Protocol.Snapshot, SyncClient.RPC_Snapshot));
+            rpc.Register<ZPackage>(Protocol.Values, Guard(Protocol.Values, SyncClient.RPC_Values));
+            rpc.Register<ZPackage>(Protocol.Access, Guard(Protocol.Access, SyncClient.RPC_Access));
+            rpc.Register<ZPackage>(Protocol.Result, Guard(Protocol.Result, SyncClient.RPC_Result));
+            rpc.Register<ZPackage>(Protocol.Pending, Guard(Protocol.Pending, SyncClient.RPC_Pending));
+            rpc.Register<ZPackage>(Protocol.Meta, Guard(Protocol.Meta, SyncClient.RPC_Meta));
 
             // Started only after every handler is registered, so no answer can arrive unhandled.
             if (__instance.IsServer()) SyncServer.Start();

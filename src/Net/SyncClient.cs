@@ -124,7 +124,7 @@ namespace UltimateSCM.Net
         /// <summary>
         /// Must equal the first int of the server's snapshot; any other value ends synchronisation.
         /// </summary>
-        private const int ProtocolVersion = 8;
+        private const int ProtocolVersion = Protocol.Version;
         private const float CatalogScanInterval = 5f;
         private const float CacheSaveDebounce = 2f;
         /// <summary>
@@ -375,7 +375,7 @@ namespace UltimateSCM.Net
                     _nextRequest = Time.unscaledTime + RetryEvery;
                     // The request only goes out after the timeout, and _nextRequest spaces out the
                     // retries.
-                    ZRoutedRpc.instance?.InvokeRoutedRPC(Protocol.ServerPeerId(), "USCM_Request", new ZPackage());
+                    ZRoutedRpc.instance?.InvokeRoutedRPC(Protocol.ServerPeerId(), Protocol.Request, new ZPackage());
                 }
             }
         }

@@ -161,7 +161,7 @@ namespace UltimateSCM.Net
                 // Packed lazily and only once, and only if at least one ready admin exists; every
                 // admin gets the same package.
                 if (pkg == null) pkg = Protocol.Pack(pp => Protocol.WritePending(pp, p));
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "USCM_Pending", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, Protocol.Pending, pkg);
             }
         }
 
@@ -362,7 +362,7 @@ namespace UltimateSCM.Net
                 ZPackage p = admin
                     ? (pkg = pkg ?? Protocol.Pack(pp => Protocol.WriteValues(pp, changed)))
                     : (pubPkg = pubPkg ?? Protocol.Pack(pp => Protocol.WriteValues(pp, publicChanges)));
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "USCM_Values", p);
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, Protocol.Values, p);
             }
             Plugin.Log.LogInfo("[Ultimate SCM] " + changed.Count + " config(s) synced with all players.");
             SyncClient.OnLocalServerChanged();
@@ -383,7 +383,7 @@ namespace UltimateSCM.Net
             {
                 // The admin flag is also written per entry: metadata follows only when it is true,
                 // and the reader must use it to know whether to read it.
-                p.Write(8);
+                p.Write(Protocol.Version);
                 p.Write((ServerId ?? "unknown") + "_" + ZNet.instance.GetWorldName());  // server + save identity
                 p.Write(admin);
                 Policy.Write(p);
@@ -408,7 +408,7 @@ namespace UltimateSCM.Net
                 var metas = EntryMetaStore.All.Where(kv => visible.Contains(kv.Key) && MetaVisibleTo(kv.Key, admin)).ToList();
                 Protocol.WriteMetaRecords(p, metas, admin);
             });
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "USCM_Snapshot", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, Protocol.Snapshot, pkg);
             Plugin.Log.LogInfo("[Ultimate SCM] Snapshot sent to " + Protocol.PeerLabel(peer) + " (" + entries.Count + " configs, admin=" + admin + ").");
         }
 
@@ -622,7 +622,7 @@ namespace UltimateSCM.Net
                 ZPackage p = admin
                     ? (adminPkg = adminPkg ?? Protocol.Pack(pp => Protocol.WriteMetaRecords(pp, all, true)))
                     : (pubPkg = pubPkg ?? Protocol.Pack(pp => Protocol.WriteMetaRecords(pp, pub, false)));
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "USCM_Meta", p);
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, Protocol.Meta, p);
             }
             SyncClient.OnLocalServerChanged();
         }
@@ -630,7 +630,7 @@ namespace UltimateSCM.Net
         public static void BroadcastAccess()
         {
             ZPackage p = Protocol.Pack(pp => Policy.Write(pp));
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "USCM_Access", p);    // 0 = everyone
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Protocol.Access, p);    // 0 = everyone
             SyncClient.OnLocalServerChanged();
         }
 
@@ -642,7 +642,7 @@ namespace UltimateSCM.Net
             p.Write(ok);
             p.Write(key ?? "");
             p.Write(arg ?? "");
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "USCM_Result", p);
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, Protocol.Result, p);
         }
 
         private static void Audit(string who, string what, string oldValue, string newValue)

@@ -1100,7 +1100,7 @@ namespace UltimateSCM.UI
         }
 
         private static string ProtocolFix() =>
-            UiText.T(SyncClient.ServerProtocolMismatch > 8
+            UiText.T(SyncClient.ServerProtocolMismatch > Protocol.Version
                 ? "banner_protocol_fix_you"
                 : "banner_protocol_fix_server");
 
@@ -1401,7 +1401,7 @@ namespace UltimateSCM.UI
             }
 
             // More than six sections switch to tabs, which show one section at a time.
-            bool tabs = sections.Count > 6;
+            bool tabs = sections.Count > TabsThreshold;
             List<string> names = view.Names;
             // The saved tab falls back to the first section when it is missing or gone.
             string active = _state.Sections.TryGetValue(mod.Guid, out string s) ? s : names[0];
@@ -1719,7 +1719,7 @@ namespace UltimateSCM.UI
                     return SyncClient.ActsAsAdmin ? UiText.T("home_mode_admin") : UiText.T("home_mode_player");
                 case SessionMode.ClientNoMod:
                     return SyncClient.ServerProtocolMismatch != 0
-                        ? UiText.T("banner_protocol", SyncClient.ServerProtocolMismatch, 8) + "\n" + ProtocolFix()
+                        ? UiText.T("banner_protocol", SyncClient.ServerProtocolMismatch, Protocol.Version) + "\n" + ProtocolFix()
                         : UiText.T("home_mode_no_mod");
                 default:
                     return UiText.T("home_mode_offline");
@@ -1746,7 +1746,7 @@ namespace UltimateSCM.UI
             bool mismatch = SyncClient.ServerProtocolMismatch != 0;
             GUILayout.BeginHorizontal(mismatch ? Styles.BannerDanger : Styles.BannerInfo);
             string msg = mismatch
-                ? UiText.T("banner_protocol", SyncClient.ServerProtocolMismatch, 8)
+                ? UiText.T("banner_protocol", SyncClient.ServerProtocolMismatch, Protocol.Version)
                 : UiText.T("banner_no_mod");
             GUILayout.Label(new GUIContent(msg, mismatch ? ProtocolFix() : UiText.T("banner_no_mod_fix")), Styles.Meta);
             GUILayout.EndHorizontal();
@@ -2199,7 +2199,7 @@ namespace UltimateSCM.UI
 
             // The panel's own mod gets an extra note here, and a translation-service test button
             // below.
-            if (mod.Guid == "Cynotix.UltimateSCM")
+            if (mod.Guid == Plugin.PluginGuid)
             {
                 GUILayout.Label(UiText.T("mod_own"), Styles.Meta);
             }
@@ -2225,7 +2225,7 @@ namespace UltimateSCM.UI
                 Defer(() => ResetEntries(all));
             }
             DrawModFileButtons(view);
-            if (mod.Guid == "Cynotix.UltimateSCM" && GUILayout.Button(new GUIContent(UiText.T("tr_test"), UiText.T("tip_tr_test")),
+            if (mod.Guid == Plugin.PluginGuid && GUILayout.Button(new GUIContent(UiText.T("tr_test"), UiText.T("tip_tr_test")),
                     Styles.ButtonSmall, GUILayout.ExpandWidth(false)))
             {
                 Defer(TranslationService.TestServices);
@@ -2355,7 +2355,7 @@ namespace UltimateSCM.UI
         /// The panel's own mod gets access controls even when it is excluded.
         /// </summary>
         private static bool ShowAccessControls(ModInfo mod)
-            => EditService.CanManageAccess && (mod.Guid == "Cynotix.UltimateSCM" || !Plugin.IsExcluded(mod.Guid));
+            => EditService.CanManageAccess && (mod.Guid == Plugin.PluginGuid || !Plugin.IsExcluded(mod.Guid));
 
         private void DrawSectionTabs(ModInfo mod, MainView view, string active)
         {
@@ -2867,14 +2867,14 @@ namespace UltimateSCM.UI
             GUI.SetNextControlName("uscm_note");
             string next = GUILayout.TextArea(_noteBuffer ?? "", Styles.TextArea,
                 GUILayout.MaxWidth(width - 40), GUILayout.MinHeight(52));
-            if (next.Length > MaxSearchResults)
+            if (next.Length > EntryMetaStore.MaxNoteLength)
             {
-                next = next.Substring(0, MaxSearchResults);
+                next = next.Substring(0, EntryMetaStore.MaxNoteLength);
             }
             _noteBuffer = next;
 
             GUILayout.BeginHorizontal();
-            GUILayout.Label(UiText.T("note_chars", _noteBuffer.Length, MaxSearchResults), Styles.Meta,
+            GUILayout.Label(UiText.T("note_chars", _noteBuffer.Length, EntryMetaStore.MaxNoteLength), Styles.Meta,
                 GUILayout.ExpandWidth(false));
             GUILayout.FlexibleSpace();
             EntryInfo entry = e;
