@@ -284,10 +284,10 @@ namespace UltimateSCM.Net
 
             if (toServer.Count > 0)
             {
-                var pkg = Net.Protocol.Pack(p => Net.Protocol.WriteValues(p, toServer));
+                var pkg = Protocol.Pack(p => Protocol.WriteValues(p, toServer));
                 // The server answers each value through USCM_Result, which Init turns into
                 // notifications.
-                ZRoutedRpc.instance.InvokeRoutedRPC(Net.Protocol.ServerPeerId(), Protocol.Edit, pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.ServerPeerId(), Protocol.Edit, pkg);
                 // Predict it locally: the original value comes back in the answer, and if the server
                 // refuses the file is rewritten — the change is never left half applied by a guess.
                 SyncClient.MarkSeen(toServer);
@@ -344,12 +344,12 @@ namespace UltimateSCM.Net
         /// <summary>
         /// Sends a batch of visibility operations.
         /// </summary>
-        public static void SetVisibility(List<(string id, bool exclude, int version)> ops)
+        public static void SetVisibility(List<(string id, bool group, int state)> ops)
         {
-            Net.EditService.SendAccess(ops);
+            SendAccess(ops);
         }
 
-        private static void SendAccess(List<(string id, bool exclude, int version)> ops)
+        private static void SendAccess(List<(string id, bool group, int state)> ops)
         {
             // An empty batch sends nothing and shows nothing.
             if (ops.Count == 0) return;
@@ -382,12 +382,12 @@ namespace UltimateSCM.Net
             ZRoutedRpc.instance.InvokeRoutedRPC(Protocol.ServerPeerId(), Protocol.SetAccess, pkg);
         }
 
-        private static void WriteAccess(ZPackage p, List<(string id, bool exclude, int version)> ops)
+        private static void WriteAccess(ZPackage p, List<(string id, bool group, int state)> ops)
         {
-            // Wire layout: count, then id, exclude and version for each op. The reader must use
+            // Wire layout: count, then id, group and state for each op. The reader must use
             // this order.
             p.Write(ops.Count);
-            foreach (var op in ops) { p.Write(op.id); p.Write(op.exclude); p.Write(op.version); }
+            foreach (var op in ops) { p.Write(op.id); p.Write(op.group); p.Write(op.state); }
         }
 
         /// <summary>
@@ -440,7 +440,7 @@ namespace UltimateSCM.Net
                 return;
             }
             // Cleaned once here, so the host path and the RPC carry the same text.
-            text = Core.EntryMetaStore.CleanNote(text);
+            text = EntryMetaStore.CleanNote(text);
 
             if (SyncClient.Mode == SessionMode.Host)
             {

@@ -239,13 +239,13 @@ namespace UltimateSCM.Net
                 if (v != null) sb.Append('|').Append(f.Name).Append('=').Append(v);
             }
 
-            string data2 = sb.ToString();
+            string identity = sb.ToString();
             // The fallback uses the struct's ToString.
-            if (data2 == t.Name) data2 = data2 + "|" + raw; // nothing recognizable: compare whole
+            if (identity == t.Name) identity = identity + "|" + raw; // nothing recognizable: compare whole
 
             using (var sha = SHA1.Create())
             {
-                var h = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(data2))).Replace("-", "");
+                var h = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(identity))).Replace("-", "");
                 // Keeps the first 16 of SHA-1's 40 hex characters (64 bits) as the index key.
                 return h.Substring(0, 16).ToLowerInvariant();
             }

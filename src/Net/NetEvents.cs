@@ -31,7 +31,7 @@ namespace UltimateSCM.Net
             };
         }
 
-        private static void Register(ZNet __instance)
+        private static void Register(ZNet znet)
         {
             var rpc = ZRoutedRpc.instance;
             // With no routed RPC instance, nothing is registered and synchronization stays off.
@@ -51,7 +51,7 @@ namespace UltimateSCM.Net
             rpc.Register<ZPackage>(Protocol.Meta, Guard(Protocol.Meta, SyncClient.RPC_Meta));
 
             // Started only after every handler is registered, so no answer can arrive unhandled.
-            if (__instance.IsServer()) SyncServer.Start();
+            if (znet.IsServer()) SyncServer.Start();
         }
     }
 

@@ -260,7 +260,7 @@ namespace UltimateSCM.Net
             return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? (double?)v : null;
         }
 
-        public static void WritePending(ZPackage pkg, List<System.ValueTuple<string, string, ApplyMode>> list)
+        public static void WritePending(ZPackage pkg, List<(string, string, ApplyMode)> list)
         {
             pkg.Write(list.Count);
             foreach (var p in list)
@@ -272,13 +272,13 @@ namespace UltimateSCM.Net
             }
         }
 
-        public static List<System.ValueTuple<string, string, ApplyMode>> ReadPending(ZPackage pkg)
+        public static List<(string, string, ApplyMode)> ReadPending(ZPackage pkg)
         {
             int n = ReadCount(pkg);
-            var list = new List<System.ValueTuple<string, string, ApplyMode>>(n);
+            var list = new List<(string, string, ApplyMode)>(n);
             for (int i = 0; i < n; i++)
             {
-                list.Add(new System.ValueTuple<string, string, ApplyMode>(
+                list.Add((
                     pkg.ReadString(), pkg.ReadString(), (ApplyMode)pkg.ReadInt()));
             }
             return list;
@@ -305,7 +305,7 @@ namespace UltimateSCM.Net
             }
         }
 
-        public static System.ValueTuple<long, List<KeyValuePair<string, EntryMeta>>> ReadMetaRecords(ZPackage pkg)
+        public static (long, List<KeyValuePair<string, EntryMeta>>) ReadMetaRecords(ZPackage pkg)
         {
             long serverNow = pkg.ReadLong();
             int n = ReadCount(pkg);
@@ -323,23 +323,23 @@ namespace UltimateSCM.Net
                 };
                 list.Add(new KeyValuePair<string, EntryMeta>(id, m));
             }
-            return new System.ValueTuple<long, List<KeyValuePair<string, EntryMeta>>>(serverNow, list);
+            return (serverNow, list);
         }
 
         // item1 guid, item2 mod name, item3 version.
-        public static List<System.ValueTuple<string, string, string>> LocalMods()
+        public static List<(string, string, string)> LocalMods()
         {
-            var list = new List<System.ValueTuple<string, string, string>>();
+            var list = new List<(string, string, string)>();
             // One entry per loaded BepInEx plugin. A null version is sent as "".
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
-                list.Add(new System.ValueTuple<string, string, string>(
+                list.Add((
                     info.Metadata.GUID, info.Metadata.Name, info.Metadata.Version?.ToString() ?? ""));
             }
             return list;
         }
 
-        public static void WriteMods(ZPackage pkg, List<System.ValueTuple<string, string, string>> mods)
+        public static void WriteMods(ZPackage pkg, List<(string, string, string)> mods)
         {
             pkg.Write(mods.Count);
             foreach (var m in mods)
@@ -350,13 +350,13 @@ namespace UltimateSCM.Net
             }
         }
 
-        public static List<System.ValueTuple<string, string, string>> ReadMods(ZPackage pkg)
+        public static List<(string, string, string)> ReadMods(ZPackage pkg)
         {
             int n = ReadCount(pkg);
-            var list = new List<System.ValueTuple<string, string, string>>(n);
+            var list = new List<(string, string, string)>(n);
             for (int i = 0; i < n; i++)
             {
-                list.Add(new System.ValueTuple<string, string, string>(pkg.ReadString(), pkg.ReadString(), pkg.ReadString()));
+                list.Add((pkg.ReadString(), pkg.ReadString(), pkg.ReadString()));
             }
             return list;
         }

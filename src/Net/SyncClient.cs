@@ -70,10 +70,10 @@ namespace UltimateSCM.Net
         private static int _lastNotifiedPending;
 
         /// <summary>Mods presentes en los dos lados con distinta versión, recibidos con la instantánea.</summary>
-        public static List<(string Guid, string Server, string Mine)> ModVersionMismatch { get; private set; } = new List<(string, string, string)>();
+        public static List<(string Name, string Server, string Mine)> ModVersionMismatch { get; private set; } = new List<(string, string, string)>();
 
         /// <summary>Mods del servidor que faltan en este cliente, recibidos con la instantánea.</summary>
-        public static List<(string Guid, string Name)> ModsMissing { get; private set; } = new List<(string, string)>();
+        public static List<(string Name, string Version)> ModsMissing { get; private set; } = new List<(string, string)>();
 
         /// <summary>Metadatos del valor del servidor: por quién y cuándo.</summary>
         private static readonly Dictionary<string, EntryMeta> MetaById = new Dictionary<string, EntryMeta>();
@@ -97,7 +97,7 @@ namespace UltimateSCM.Net
         private static SessionMode _envMode = SessionMode.Offline;
 
         /// <summary>Reversiones seguidas por entrada: inicio de la ventana y cuenta.</summary>
-        private static readonly Dictionary<string, (float Window, int Count)> RevertBursts =
+        private static readonly Dictionary<string, (float WindowStart, int Count)> RevertBursts =
             new Dictionary<string, (float, int)>();
 
         /// <summary>
@@ -827,7 +827,7 @@ namespace UltimateSCM.Net
             ModsMissing = missing.OrderBy(m => m.Item1).ToList();
             if (ModVersionMismatch.Count > 0)
                 Plugin.Log.LogWarning("[Ultimate SCM] Mods with a different version from the server: "
-                    + string.Join(", ", ModVersionMismatch.Select(m => m.Guid + " (server " + m.Server + ", you " + m.Mine + ")")));
+                    + string.Join(", ", ModVersionMismatch.Select(m => m.Name + " (server " + m.Server + ", you " + m.Mine + ")")));
             if (ModVersionMismatch.Count > 0 && MessageHud.instance != null)
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                     UiText.T("notice_mod_versions", ModVersionMismatch.Count), 0, null);
@@ -836,10 +836,9 @@ namespace UltimateSCM.Net
         /// <summary>Cualquier paquete con otro remitente que el servidor se descarta.</summary>
         private static bool FromServer(long sender)
         {
-            var zrr = ZRoutedRpc.instance;
             // Without a routed RPC instance there is no server to compare, so the packet is
             // dropped.
-            if (zrr == null || sender != Protocol.ServerPeerId())
+            if (ZRoutedRpc.instance == null || sender != Protocol.ServerPeerId())
             {
                 Plugin.Log.LogWarning($"[Ultimate SCM] Packet ignored: it did not come from the server (sender {sender}).");
                 return false;
@@ -891,18 +890,18 @@ namespace UltimateSCM.Net
                 for (int i = 0; i < count; i++)
                 {
                     string id = pkg.ReadString();
-                    string server = pkg.ReadString();
+                    string serverValue = pkg.ReadString();
                     string ext = pkg.ReadString();
                     bool mirror = pkg.ReadBool();
 
                     var apply = (ApplyMode)pkg.ReadInt();
                     bool hasMeta = pkg.ReadBool();
-                    ServerValues[id] = server;
+                    ServerValues[id] = serverValue;
                     if (!string.IsNullOrEmpty(ext)) ExternalByServer[id] = ext;
                     if (mirror) MirrorIds.Add(id);
                     // Metadata is added only for records that carry it, so the panel can show
                     // entries without a local binding.
-                    if (hasMeta) ConfigCatalog.AddRemote(Protocol.ReadMeta(pkg, id, server, ext));
+                    if (hasMeta) ConfigCatalog.AddRemote(Protocol.ReadMeta(pkg, id, serverValue, ext));
                     // The server's apply mode is stored on known entries only.
                     if (ConfigCatalog.TryGet(id, out var e)) e.ServerApply = apply;
                 }
@@ -1080,11 +1079,11 @@ namespace UltimateSCM.Net
             float now = Time.unscaledTime;
             // Reverts at 10.0, 10.5, 11.0, 11.5 and 11.9 s share the window started at 10.0, and
             // the fifth marks the mod. A revert at 12.1 s starts a new window with count 1.
-            var burst = RevertBursts.TryGetValue(e.Id, out var b) && now - b.Window < RevertBurstWindow
-                ? (b.Window, b.Count + 1) : (now, 1);
+            (float WindowStart, int Count) burst = RevertBursts.TryGetValue(e.Id, out var b) && now - b.WindowStart < RevertBurstWindow
+                ? (b.WindowStart, b.Count + 1) : (now, 1);
             RevertBursts[e.Id] = burst;
             // At the limit the mod is treated as self-synced and its value is no longer re-forced.
-            if (burst.Item2 >= RevertBurstLimit) { MarkSelfSynced(e); return; }
+            if (burst.Count >= RevertBurstLimit) { MarkSelfSynced(e); return; }
             // Below the limit, the server value is written back.
             ApplyGuarded(e, v);
         }

@@ -446,8 +446,8 @@ namespace UltimateSCM.Net
                 Reply(sender, false, "msg_denied_not_admin", "");
                 return;
             }
-            ZPackage pg = Protocol.Unpack(pkg);
-            var values = Protocol.ReadValues(pg);
+            ZPackage inner = Protocol.Unpack(pkg);
+            var values = Protocol.ReadValues(inner);
             var r = ApplyEdits(values, Protocol.PeerLabel(peer), peer.m_playerName);
             // The reported count includes edits that left the value unchanged.
             Reply(sender, r.ok, r.ok ? "msg_applied_count" : r.errorKey, r.ok ? values.Count.ToString() : r.arg);
@@ -549,9 +549,9 @@ namespace UltimateSCM.Net
             if (!Active) return;
             ZNetPeer peer = ZNet.instance.GetPeer(sender);
             if (!Protocol.IsAdmin(peer)) { Reply(sender, false, "msg_denied_not_admin", ""); return; }
-            ZPackage pg = Protocol.Unpack(pkg);
-            string id = pg.ReadString();
-            string text = pg.ReadString();
+            ZPackage inner = Protocol.Unpack(pkg);
+            string id = inner.ReadString();
+            string text = inner.ReadString();
             var r = SetNote(id, text, Protocol.PeerLabel(peer), peer.m_playerName);
             Reply(sender, r.ok, r.errorKey, r.ok ? "" : id);
         }
