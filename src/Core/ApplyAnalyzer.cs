@@ -290,8 +290,8 @@ namespace UltimateSCM.Core
                     if (!(inst.Operand is MethodReference mr)) continue;
                     if (IsConfigRead(mr))
                     {
-                        FieldDefinition instanceField = ReceiverField(inst);
-                        if (instanceField != null) reads.Add((instanceField, method));
+                        FieldDefinition receiverField = ReceiverField(inst);
+                        if (receiverField != null) reads.Add((receiverField, method));
                     }
                     else if (ResolveLocal(mr, module) is MethodDefinition callee)
                     {

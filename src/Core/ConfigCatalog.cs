@@ -91,7 +91,6 @@ namespace UltimateSCM.Core
         public static void RefreshLocal()
         {
             bool added = false;
-            HashSet<string> mainPaths;
             // The set of main config paths is rebuilt only when the plugin count changes.
             if (_mainPaths == null || _mainPathsPlugins != Chainloader.PluginInfos.Count)
             {
@@ -105,7 +104,6 @@ namespace UltimateSCM.Core
                 _mainPaths = p;
                 _mainPathsPlugins = Chainloader.PluginInfos.Count;
             }
-            mainPaths = _mainPaths;
             foreach (PluginInfo info in Chainloader.PluginInfos.Values)
             {
                 BaseUnityPlugin plugin = info.Instance;
@@ -145,7 +143,7 @@ namespace UltimateSCM.Core
                 }
                 // Also scan extra .cfg files of plugins that are not reachable through their main Config.
                 if (!isOwn)
-                foreach (ConfigFile extra in FindExtraFiles(info, cfg, mainPaths))
+                foreach (ConfigFile extra in FindExtraFiles(info, cfg, _mainPaths))
                 {
                     if (Unchanged(extra)) continue;
                     if (!externalComputed)
@@ -449,7 +447,7 @@ namespace UltimateSCM.Core
             {
                 try
                 {
-                    var parsed = Core.CfgCommentParser.Get(entry.ConfigFile.ConfigFilePath, def.Section, def.Key);
+                    var parsed = CfgCommentParser.Get(entry.ConfigFile.ConfigFilePath, def.Section, def.Key);
                     if (parsed != null)
                     {
                         e.Description = parsed.Description;
@@ -523,24 +521,23 @@ namespace UltimateSCM.Core
                     return p == null ? null : p.GetValue(tag, null);
                 }
                 string dn = Get("DispName") as string;
-                if (dn != null && !string.IsNullOrWhiteSpace(dn)) e.DisplayName = dn.Trim();
+                if (!string.IsNullOrWhiteSpace(dn)) e.DisplayName = dn.Trim();
                 object o = Get("Order");
                 // A boxed int? with a value arrives as int and null is skipped, so only set values
                 // are applied.
-                if (o is int) { int ord = (int)o; e.Order = ord; }
-                o = Get("Browsable"); if (o is bool) { bool b = (bool)o; e.Browsable = b; }
-                o = Get("IsAdvanced"); if (o is bool) { bool b = (bool)o; e.Advanced = b; }
-                o = Get("ReadOnly"); if (o is bool) { bool b = (bool)o; e.ReadOnlyByMod = b; }
+                if (o is int order) e.Order = order;
+                o = Get("Browsable"); if (o is bool browsable) e.Browsable = browsable;
+                o = Get("IsAdvanced"); if (o is bool advanced) e.Advanced = advanced;
+                o = Get("ReadOnly"); if (o is bool readOnly) e.ReadOnlyByMod = readOnly;
                 if (string.IsNullOrWhiteSpace(e.Description))
                 {
                     string desc = Get("Description") as string;
                     if (desc != null) e.Description = desc;
                 }
                 o = Get("IsAdminOnly");
-                bool admin;
                 // Only a true value applies, and it overrides the sync framework detected from the
                 // assembly; false leaves it unchanged.
-                if (o is bool && (admin = (bool)o)) e.ExternalSync = "Jotunn";
+                if (o is bool admin && admin) e.ExternalSync = "Jotunn";
                 Action<ConfigEntryBase> cd = Get("CustomDrawer") as Action<ConfigEntryBase>;
                 if (cd != null) e.CustomDrawer = cd;
             }

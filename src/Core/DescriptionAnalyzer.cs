@@ -57,11 +57,11 @@ namespace UltimateSCM.Core
             if (SafePlayerOnlyName.IsMatch(key)) return true;
             // The section is consulted only for a toggle or a picker; a text/number box is judged by its
             // key alone.
-            var general = e.Kind == EditorKind.Bool || e.TypeName == "Color" ||
+            var toggleOrPicker = e.Kind == EditorKind.Bool || e.TypeName == "Color" ||
                           e.Kind == EditorKind.Enum || e.Kind == EditorKind.Choice;
             // A bool in a section called "HUD" counts as the player's own; a number box in that
             // same section does not.
-            return general && SafePlayerOnlyName.IsMatch(e.Section ?? "");
+            return toggleOrPicker && SafePlayerOnlyName.IsMatch(e.Section ?? "");
         }
         /// <summary>
         /// Overwrites all three hint flags on every call. A null description, key or section counts

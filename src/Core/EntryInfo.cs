@@ -48,10 +48,10 @@ namespace UltimateSCM.Core
         public string RemoteValue;           // last known value (synthetic or for context)
 
         /// <summary>
-        /// When the server's roster may drive a client's list.
-        ///   0 Unknown  not examined until a list needs deciding
-        ///   1 Safe     the player's own choice: key, picker, or any level of it
-        ///   2 Unsafe   changes how the game plays
+        /// SyncServer.IsSensitive's cached verdict.
+        ///   0 Unknown  not judged yet
+        ///   1 Public   its value may be sent to every player
+        ///   2 Secret   admin-only: its value never leaves the server
         /// </summary>
         internal byte SensitiveFlag;
 

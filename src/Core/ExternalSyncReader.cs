@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using UltimateSCM.Core;
 
 namespace UltimateSCM.Core
 {
@@ -53,20 +52,20 @@ namespace UltimateSCM.Core
             foreach (var sync in syncs)
             {
                 if (sync == null) continue;
-                var excType = sync.GetType();
+                var syncType = sync.GetType();
                 // Without an IsLocked property the sync is treated as locking.
                 bool locking = true;
-                var lockingProp = excType.GetProperty("IsLocked", All);
+                var lockingProp = syncType.GetProperty("IsLocked", All);
                 if (lockingProp != null)
                 {
                     // Prefer the mod's OWN flag over the session property; failing that, the value of the
                     // locking config entry; only then the property itself.
-                    var ownFlag = excType.GetField("forceConfigLocking", All)?.GetValue(sync) as bool?;
-                    var lc = excType.GetField("lockedConfig", All)?.GetValue(sync);
+                    var ownFlag = syncType.GetField("forceConfigLocking", All)?.GetValue(sync) as bool?;
+                    var lockedConfig = syncType.GetField("lockedConfig", All)?.GetValue(sync);
                     if (ownFlag != null) locking = ownFlag.Value;
-                    else if (lc != null)
+                    else if (lockedConfig != null)
                     {
-                        var baseConfig = lc.GetType().GetProperty("BaseConfig", All)?.GetValue(lc, null) as ConfigEntryBase;
+                        var baseConfig = lockedConfig.GetType().GetProperty("BaseConfig", All)?.GetValue(lockedConfig, null) as ConfigEntryBase;
                         // Any non-zero value of the locking entry (true, 1, a non-zero enum
                         // member) means locked. No BaseConfig means unlocked.
                         locking = baseConfig != null && Convert.ToInt32(baseConfig.BoxedValue) != 0;
@@ -74,9 +73,9 @@ namespace UltimateSCM.Core
                     else locking = (bool)lockingProp.GetValue(sync, null);
                 }
                 if (!locking) continue; // not locking: the client commands everything again
-                var all = excType.GetField("allConfigs", All)?.GetValue(sync) as IEnumerable;
-                if (all == null) continue;
-                foreach (var c in all)
+                var allConfigs = syncType.GetField("allConfigs", All)?.GetValue(sync) as IEnumerable;
+                if (allConfigs == null) continue;
+                foreach (var c in allConfigs)
                 {
                     if (c == null) continue;
                     var ct = c.GetType();

@@ -85,8 +85,8 @@ namespace UltimateSCM.Core
                 return false;
             }
 
-            var accepto = e.Local.Description?.AcceptableValues;
-            if (accepto != null && !accepto.IsValid(value))
+            var acceptable = e.Local.Description?.AcceptableValues;
+            if (acceptable != null && !acceptable.IsValid(value))
             {
                 // The range message is used whenever the entry has a bound; otherwise the value is
                 // reported as not in the list.
@@ -128,8 +128,7 @@ namespace UltimateSCM.Core
             if (e.Local == null) return false;
             try
             {
-                var value = TomlTypeConverter.ConvertToValue(serialized, e.Local.SettingType);
-                e.Local.BoxedValue = value;
+                e.Local.BoxedValue = TomlTypeConverter.ConvertToValue(serialized, e.Local.SettingType);
                 return true;
             }
             catch (Exception ex)
