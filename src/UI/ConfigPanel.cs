@@ -211,13 +211,13 @@ namespace UltimateSCM.UI
                 l.TotalListed += listed;
                 l.Mods.Add(mod);
                 // A null GUID is counted under "", the same key RecalcCounts uses.
-                _modifiedByMod.TryGetValue(mod.Guid ?? "", out int mod2);
+                _modifiedByMod.TryGetValue(mod.Guid ?? "", out int modified);
                 // The first line is the name and the listed count, e.g. "Foo  (12)". Modified, new
                 // and server-only notes follow on their own lines.
                 string text = mod.Name + "  (" + listed + ")";
-                if (mod2 > 0)
+                if (modified > 0)
                 {
-                    text += "\n  " + UiText.T("n_modified", mod2);
+                    text += "\n  " + UiText.T("n_modified", modified);
                 }
                 if (_newsByMod.TryGetValue(mod.Guid ?? "", out int news) && news > 0)
                 {
@@ -613,9 +613,9 @@ namespace UltimateSCM.UI
                 {
                     return false;
                 }
-                foreach (KeyCode mod in shortcut.Modifiers)
+                foreach (KeyCode modifier in shortcut.Modifiers)
                 {
-                    if (!Input.GetKey(mod))
+                    if (!Input.GetKey(modifier))
                     {
                         return false;
                     }
@@ -822,7 +822,7 @@ namespace UltimateSCM.UI
             Rect win = WindowRect(_screenW, _screenH);
             GUI.Box(win, GUIContent.none, Styles.Window);
 
-            bool enabled = GUI.enabled;
+            bool enabledBefore = GUI.enabled;
             // Everything under the modal is disabled while it is open. The earlier value is
             // restored below.
             GUI.enabled = _modalLines == null;
@@ -845,7 +845,7 @@ namespace UltimateSCM.UI
             DrawFooter();
             GUILayout.EndArea();
 
-            GUI.enabled = enabled;
+            GUI.enabled = enabledBefore;
 
             var handle = new Rect(win.xMax - 18, win.yMax - 18, 14, 14);
             GUI.Box(handle, new GUIContent("", UiText.T("tip_resize")), Styles.BadgeColored(Styles.Muted));
@@ -1180,22 +1180,22 @@ namespace UltimateSCM.UI
                 GUILayout.Label(UiText.T("tr_pending", TranslationService.Pending), Styles.Link,
                     GUILayout.ExpandWidth(false));
             }
-            bool on = SyncClient.Mode == SessionMode.ClientSynced
+            bool onServer = SyncClient.Mode == SessionMode.ClientSynced
                       || (SyncClient.Mode == SessionMode.Host && !SyncClient.SoloHost);
             if (GUILayout.Button(new GUIContent(UiText.T("copy_changes"),
-                    UiText.T(on ? "tip_copy_changes_server" : "tip_copy_changes_local")), Styles.Button))
+                    UiText.T(onServer ? "tip_copy_changes_server" : "tip_copy_changes_local")), Styles.Button))
             {
                 Defer(CopyChanges);
             }
-            bool enabled = GUI.enabled;
+            bool enabledBefore = GUI.enabled;
             // Undo is greyed out when there is nothing to undo. GUI.enabled is restored right
             // after.
-            GUI.enabled = enabled && ChangeHistory.CanUndo;
+            GUI.enabled = enabledBefore && ChangeHistory.CanUndo;
             if (GUILayout.Button(new GUIContent(UiText.T("undo"), UiText.T("tip_undo")), Styles.Button))
             {
                 Defer(EditService.Undo);
             }
-            GUI.enabled = enabled;
+            GUI.enabled = enabledBefore;
             GUILayout.EndHorizontal();
         }
 
@@ -1973,16 +1973,15 @@ namespace UltimateSCM.UI
         /// </summary>
         private void Change(EntryInfo e, string value)
         {
-            EntryInfo captured = e;
             if (_state.DraftMode)
             {
-                Defer(() => AddDraft(captured, value));
+                Defer(() => AddDraft(e, value));
                 return;
             }
             Defer(() =>
             {
-                _drafts.Remove(captured.Id);
-                EditService.Set(captured, value);
+                _drafts.Remove(e.Id);
+                EditService.Set(e, value);
             });
         }
 
@@ -2104,11 +2103,11 @@ namespace UltimateSCM.UI
                 UiText.T("tip_draft_mode")), Styles.EntryTitle);
 
             // Counts the drafts whose change reaches other players.
-            int server = _drafts.Keys.Count(id =>
+            int affectingOthers = _drafts.Keys.Count(id =>
                 ConfigCatalog.TryGet(id, out EntryInfo e) && EditService.AffectsOthers(e));
-            if (server > 0)
+            if (affectingOthers > 0)
             {
-                GUILayout.Label(UiText.T("draft_server_hint", server), Styles.Meta,
+                GUILayout.Label(UiText.T("draft_server_hint", affectingOthers), Styles.Meta,
                     GUILayout.ExpandWidth(false));
             }
             GUILayout.FlexibleSpace();
@@ -2297,8 +2296,7 @@ namespace UltimateSCM.UI
             if (GUILayout.Button(new GUIContent(UiText.T(label), UiText.T(tip)), on ? Styles.ToggleOn : Styles.ToggleOff,
                     GUILayout.ExpandWidth(false)) && !on)
             {
-                int value = (int)state;
-                Defer(() => EditService.SetVisibility(new List<(string, bool, int)> { (target, isMod, value) }));
+                Defer(() => EditService.SetVisibility(new List<(string, bool, int)> { (target, isMod, (int)state) }));
             }
             GUI.enabled = enabledBefore;
         }
@@ -2470,8 +2468,8 @@ namespace UltimateSCM.UI
 
             GUILayout.BeginHorizontal();
             // The outer enabled state, restored after each part that narrows it.
-            bool delayed = GUI.enabled;
-            GUI.enabled = delayed && editable;
+            bool outerEnabled = GUI.enabled;
+            GUI.enabled = outerEnabled && editable;
             DrawEditor(e);
 
             bool instant = IsInstantEditor(e);
@@ -2480,7 +2478,7 @@ namespace UltimateSCM.UI
             if (!instant)
             {
                 bool changed = _buffers.TryGetValue(e.Id, out string buffer) && !SameValue(buffer, ValueOf(e));
-                GUI.enabled = delayed && editable && changed && _currentError == null;
+                GUI.enabled = outerEnabled && editable && changed && _currentError == null;
                 string tip = _state.DraftMode
                     ? UiText.T("tip_to_draft")
                     : EditService.GoesToServer(e)
@@ -2494,16 +2492,15 @@ namespace UltimateSCM.UI
                 }
             }
 
-            GUI.enabled = delayed && editable && !SameValue(ValueOf(e), e.DefaultValue);
+            GUI.enabled = outerEnabled && editable && !SameValue(ValueOf(e), e.DefaultValue);
             if (GUILayout.Button(new GUIContent(UiText.T("default"),
                     UiText.T("tip_default", Shorten(e.DefaultValue, 60))), Styles.Button, GUILayout.ExpandWidth(false)))
             {
                 // The typed buffer is dropped so the field shows the default.
-                EntryInfo key = e;
-                _buffers.Remove(key.Id);
-                Change(key, key.DefaultValue);
+                _buffers.Remove(e.Id);
+                Change(e, e.DefaultValue);
             }
-            GUI.enabled = delayed;
+            GUI.enabled = outerEnabled;
 
             GUILayout.FlexibleSpace();
             bool pinnedNow = IsPinned(e);
@@ -2512,8 +2509,7 @@ namespace UltimateSCM.UI
                         pinnedNow ? UiText.T("tip_unpin") : UiText.T("tip_pin")),
                     pinnedNow ? Styles.ButtonAccent : Styles.ButtonSmall, GUILayout.ExpandWidth(false)))
             {
-                EntryInfo captured = e;
-                Defer(() => TogglePin(captured));
+                Defer(() => TogglePin(e));
             }
             if (EditService.CanNote(e) && _noteEditId != e.Id)
             {
@@ -2540,13 +2536,13 @@ namespace UltimateSCM.UI
 
             if (_expandedChoice == e.Id && e.Choices != null)
             {
-                GUI.enabled = delayed && editable;
+                GUI.enabled = outerEnabled && editable;
                 string shown = ValueOf(e);
                 // -1 when the value matches no choice, so nothing is selected.
                 int current = Array.FindIndex(e.Choices,
                     c => string.Equals(c, shown, StringComparison.OrdinalIgnoreCase));
                 int next = GUILayout.SelectionGrid(current, e.Choices, 3, Styles.ButtonSmall);
-                GUI.enabled = delayed;
+                GUI.enabled = outerEnabled;
                 if (next != current && next >= 0)
                 {
                     string picked = e.Choices[next];
@@ -2558,9 +2554,9 @@ namespace UltimateSCM.UI
 
             if (_expandedColor == e.Id && ValueFormats.IsColor(e))
             {
-                GUI.enabled = delayed && editable;
+                GUI.enabled = outerEnabled && editable;
                 DrawColorSliders(e);
-                GUI.enabled = delayed;
+                GUI.enabled = outerEnabled;
             }
 
             DrawNote(e, width);
@@ -2849,10 +2845,10 @@ namespace UltimateSCM.UI
                 }
             }
             // The note's author is shown only to admins in a multiplayer session.
-            bool onAdmin = SyncClient.ActsAsAdmin && ((SyncClient.Mode == SessionMode.Host && !SyncClient.SoloHost)
+            bool showAuthor = SyncClient.ActsAsAdmin && ((SyncClient.Mode == SessionMode.Host && !SyncClient.SoloHost)
                                                       || SyncClient.Mode == SessionMode.ClientSynced);
             string when = TimeText.Both(meta.NoteAt);
-            string stamp = onAdmin && !string.IsNullOrEmpty(meta.NoteBy)
+            string stamp = showAuthor && !string.IsNullOrEmpty(meta.NoteBy)
                 ? UiText.T("note_by", meta.NoteBy, when) : UiText.T("note_at", when);
             GUILayout.Label(stamp, Styles.Meta);
             GUILayout.FlexibleSpace();
@@ -2877,7 +2873,6 @@ namespace UltimateSCM.UI
             GUILayout.Label(UiText.T("note_chars", _noteBuffer.Length, EntryMetaStore.MaxNoteLength), Styles.Meta,
                 GUILayout.ExpandWidth(false));
             GUILayout.FlexibleSpace();
-            EntryInfo entry = e;
             if (GUILayout.Button(UiText.T("note_cancel"), Styles.ButtonSmall, GUILayout.ExpandWidth(false)))
             {
                 Defer(() => { _noteEditId = null; _clearFocus = true; });
@@ -2888,7 +2883,7 @@ namespace UltimateSCM.UI
             {
                 Defer(() =>
                 {
-                    EditService.SetNote(entry, "");
+                    EditService.SetNote(e, "");
                     _noteEditId = null;
                     _clearFocus = true;
                 });
@@ -2899,7 +2894,7 @@ namespace UltimateSCM.UI
                 string save = _noteBuffer;
                 Defer(() =>
                 {
-                    EditService.SetNote(entry, save);
+                    EditService.SetNote(e, save);
                     _noteEditId = null;
                     _clearFocus = true;
                 });
@@ -2937,10 +2932,9 @@ namespace UltimateSCM.UI
             }
 
             GUILayout.BeginHorizontal();
-            EntryInfo entry = e;
             if (GUILayout.Button(label, Styles.ButtonSmall, GUILayout.ExpandWidth(false)))
             {
-                Defer(() => TranslationService.Toggle(entry));
+                Defer(() => TranslationService.Toggle(e));
             }
             if (state == TranslationService.State.Translated)
             {
@@ -2956,11 +2950,11 @@ namespace UltimateSCM.UI
         }
         private static string MetaLine(EntryInfo e)
         {
-            string dh = ValueHints.Describe(e, e.DefaultValue);
+            string defaultHint = ValueHints.Describe(e, e.DefaultValue);
             var parts = new List<string>
             {
                 UiText.T("meta_default", Shorten(e.DefaultValue, 50)
-                    + (dh != null ? " (" + dh + ")" : "")),
+                    + (defaultHint != null ? " (" + defaultHint + ")" : "")),
             };
             if (e.Min.HasValue || e.Max.HasValue)
             {
@@ -3252,7 +3246,6 @@ namespace UltimateSCM.UI
             {
                 return;
             }
-            EntryInfo captured = e;
             // Checked now for an immediate toast; the change itself runs from Tick.
             if (!EditService.Validate(e, value, out _, out string error))
             {
@@ -3264,18 +3257,18 @@ namespace UltimateSCM.UI
                 if (_state.DraftMode)
                 {
                     // In draft mode the buffer is cleared only if the draft was accepted.
-                    if (AddDraft(captured, value))
+                    if (AddDraft(e, value))
                     {
-                        _buffers.Remove(captured.Id);
+                        _buffers.Remove(e.Id);
                         _clearFocus = true;
                     }
                     return;
                 }
-                _drafts.Remove(captured.Id);
+                _drafts.Remove(e.Id);
                 // A failed set keeps the buffer so the text can be corrected.
-                if (EditService.Set(captured, value))
+                if (EditService.Set(e, value))
                 {
-                    _buffers.Remove(captured.Id);
+                    _buffers.Remove(e.Id);
                 }
                 _clearFocus = true;
             });
@@ -3576,15 +3569,14 @@ namespace UltimateSCM.UI
             }
 
             ev.Use();
-            EntryInfo captured = e;
             // Queued before Change's own action, so the capture ends and the stale buffer is gone
             // before the value is set.
             Defer(() =>
             {
                 _captureId = null;
-                _buffers.Remove(captured.Id);
+                _buffers.Remove(e.Id);
             });
-            Change(captured, value);
+            Change(e, value);
         }
         private string _expandedColor;
 
@@ -3625,10 +3617,10 @@ namespace UltimateSCM.UI
         {
             string cur = _buffers.TryGetValue(e.Id, out string b) ? b : ValueOf(e);
             bool parsed = ValueFormats.TryParseColor(cur, out Color32 c);
-            bool enabled = GUI.enabled;
+            bool enabledBefore = GUI.enabled;
             // The sliders are disabled when the value does not parse, and they then start from
             // zero.
-            GUI.enabled = enabled && parsed;
+            GUI.enabled = enabledBefore && parsed;
 
             int[] v = { c.r, c.g, c.b, c.a };
             string[] names = { "R", "G", "B", "A" };
@@ -3651,7 +3643,7 @@ namespace UltimateSCM.UI
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
 
-            GUI.enabled = enabled;
+            GUI.enabled = enabledBefore;
             if (changed && parsed)
             {
                 // The sliders only write the buffer.
@@ -3739,10 +3731,9 @@ namespace UltimateSCM.UI
                 {
                     throw;
                 }
-                EntryInfo broken = e;
                 // Marked broken from Tick, so the set of controls does not change within this
                 // pass. The built-in editor takes over on the next frame.
-                Defer(() => broken.CustomDrawerBroken = true);
+                Defer(() => e.CustomDrawerBroken = true);
                 Plugin.Log.LogWarning("[Ultimate SCM] The custom editor of " + e.ModName + "/" + e.Key
                                       + " failed and was disabled: " + ex.Message);
             }
@@ -3769,15 +3760,15 @@ namespace UltimateSCM.UI
             }
 
             bool onClient = SyncClient.Mode == SessionMode.ClientSynced;
-            bool enabled = GUI.enabled;
-            GUI.enabled = enabled && !onClient;
+            bool enabledBefore = GUI.enabled;
+            GUI.enabled = enabledBefore && !onClient;
             if (ConfirmButton("reload_cfg_" + mod.Guid, UiText.T("reload_cfg"), UiText.T("confirm"),
                     UiText.T(onClient ? "tip_reload_cfg_blocked" : "tip_reload_cfg", names)))
             {
                 string guid = mod.Guid;
                 Defer(() => ReloadCfg(guid, files));
             }
-            GUI.enabled = enabled;
+            GUI.enabled = enabledBefore;
         }
 
         private void OpenCfg(List<ConfigFile> files)
@@ -3820,7 +3811,7 @@ namespace UltimateSCM.UI
             int loaded = 0;
             foreach (ConfigFile f in files)
             {
-                string path = Path.GetFileName(f.ConfigFilePath);
+                string fileName = Path.GetFileName(f.ConfigFilePath);
                 try
                 {
                     if (reload == null)
@@ -3832,8 +3823,8 @@ namespace UltimateSCM.UI
                 }
                 catch (Exception ex)
                 {
-                    Plugin.Log.LogWarning("[Ultimate SCM] Could not reload " + path + ": " + ex.Message);
-                    Toast(UiText.T("msg_reload_failed", path), true);
+                    Plugin.Log.LogWarning("[Ultimate SCM] Could not reload " + fileName + ": " + ex.Message);
+                    Toast(UiText.T("msg_reload_failed", fileName), true);
                 }
             }
 
