@@ -1181,7 +1181,7 @@ namespace UltimateSCM.UI
                     GUILayout.ExpandWidth(false));
             }
             bool onServer = SyncClient.Mode == SessionMode.ClientSynced
-                      || (SyncClient.Mode == SessionMode.Host && !SyncClient.SoloHost);
+                            || (SyncClient.Mode == SessionMode.Host && !SyncClient.SoloHost);
             if (GUILayout.Button(new GUIContent(UiText.T("copy_changes"),
                     UiText.T(onServer ? "tip_copy_changes_server" : "tip_copy_changes_local")), Styles.Button))
             {
@@ -2846,7 +2846,7 @@ namespace UltimateSCM.UI
             }
             // The note's author is shown only to admins in a multiplayer session.
             bool showAuthor = SyncClient.ActsAsAdmin && ((SyncClient.Mode == SessionMode.Host && !SyncClient.SoloHost)
-                                                      || SyncClient.Mode == SessionMode.ClientSynced);
+                                                         || SyncClient.Mode == SessionMode.ClientSynced);
             string when = TimeText.Both(meta.NoteAt);
             string stamp = showAuthor && !string.IsNullOrEmpty(meta.NoteBy)
                 ? UiText.T("note_by", meta.NoteBy, when) : UiText.T("note_at", when);
