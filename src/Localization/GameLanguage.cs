@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -96,7 +97,7 @@ namespace UltimateSCM.Localization
             if (basePart.Equals("zh", StringComparison.OrdinalIgnoreCase)) return "Chinese";
 
             // For example, "en-US" gives English and "es_MX" gives Spanish.
-            var byBase = System.Linq.Enumerable.FirstOrDefault(Map, kv => kv.Value.Iso.Split('-')[0].Equals(basePart, StringComparison.OrdinalIgnoreCase));
+            var byBase = Map.FirstOrDefault(kv => kv.Value.Iso.Split('-')[0].Equals(basePart, StringComparison.OrdinalIgnoreCase));
             // With no match the default pair has a null Key, so the trimmed input comes back
             // unchanged.
             return byBase.Key ?? nameOrCode;

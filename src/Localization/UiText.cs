@@ -78,7 +78,7 @@ namespace UltimateSCM.Localization
             Refresh(false);
         }
 
-        private static void Merge(string code, string json, string source)
+        private static void Merge(string language, string json, string source)
         {
             try
             {
@@ -86,8 +86,8 @@ namespace UltimateSCM.Localization
                 if (dict == null) return;
                 // The language is registered before its keys are copied, so a file with no usable
                 // strings still appears in Available.
-                if (!Languages.TryGetValue(code, out var target))
-                    Languages[code] = target = new Dictionary<string, string>();
+                if (!Languages.TryGetValue(language, out var target))
+                    Languages[language] = target = new Dictionary<string, string>();
                 // Keys starting with "_" are metadata, and non-string values are skipped. A later
                 // source overwrites the same key.
                 foreach (var kv in dict)

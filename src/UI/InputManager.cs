@@ -146,11 +146,11 @@ namespace UltimateSCM.UI
 
             SetLabel(btn, Localization.UiText.T("esc_button"));
 
-            Button b2 = btn.GetComponent<Button>();
+            Button button = btn.GetComponent<Button>();
             // Instantiate copies the anchor's click handlers. A fresh event drops them, so the
             // click only hides the menu and opens the panel.
-            b2.onClick = new Button.ButtonClickedEvent();
-            b2.onClick.AddListener(() =>
+            button.onClick = new Button.ButtonClickedEvent();
+            button.onClick.AddListener(() =>
             {
                 // If Hide isn't found the menu stays open, but the panel still opens.
                 AccessTools.Method(typeof(Menu), "Hide")?.Invoke(Menu.instance, null);
@@ -164,8 +164,8 @@ namespace UltimateSCM.UI
                 var rt = (RectTransform)btn.transform;
                 // Places it 6 units below the button with the smallest y. With that button at -200
                 // and a 40-high clone, y becomes -246.
-                float topY = buttons.Min(b => ((RectTransform)b.transform).anchoredPosition.y);
-                rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, topY - rt.rect.height - 6f);
+                float lowestY = buttons.Min(b => ((RectTransform)b.transform).anchoredPosition.y);
+                rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, lowestY - rt.rect.height - 6f);
             }
         }
 

@@ -233,11 +233,11 @@ namespace UltimateSCM.UI
             return s;
         }
 
-        private static GUIStyle Label(int size, Color c, FontStyle fs)
+        private static GUIStyle Label(int size, Color c, FontStyle style)
         {
             GUIStyle s = new GUIStyle(GUI.skin.label);
             s.fontSize = size;
-            s.fontStyle = fs;
+            s.fontStyle = style;
             s.normal.textColor = c;
             // Plain text, so markup characters in names and descriptions are shown as typed.
             s.richText = false;          // plain text only

@@ -45,16 +45,16 @@ namespace UltimateSCM.UI
                 // Text that doesn't parse to an object gives the defaults.
                 if (o == null) return s;
 
-                s.X = F(o, "x"); s.Y = F(o, "y"); s.W = F(o, "w"); s.H = F(o, "h");
+                s.X = ReadFloat(o, "x"); s.Y = ReadFloat(o, "y"); s.W = ReadFloat(o, "w"); s.H = ReadFloat(o, "h");
                 // A missing or non-string view becomes empty.
                 s.View = o.TryGetValue("view", out object v) && v is string vs ? vs : "";
-                s.OnlyModified = B(o, "onlyModified", false);
-                s.ShowAdvanced = B(o, "showAdvanced", false);
+                s.OnlyModified = ReadBool(o, "onlyModified", false);
+                s.ShowAdvanced = ReadBool(o, "showAdvanced", false);
                 // The default matches the field initializer, so a missing key gives the same state
                 // as having no file.
-                s.ShowHidden = B(o, "showHidden", true);
-                s.DraftMode = B(o, "draftMode", false);
-                s.ShowDetails = B(o, "showDetails", false);
+                s.ShowHidden = ReadBool(o, "showHidden", true);
+                s.DraftMode = ReadBool(o, "draftMode", false);
+                s.ShowDetails = ReadBool(o, "showDetails", false);
 
                 if (o.TryGetValue("sections", out object sx) && sx is Dictionary<string, object> sm)
                     foreach (KeyValuePair<string, object> kv in sm)
@@ -78,8 +78,8 @@ namespace UltimateSCM.UI
         {
             try
             {
-                // Floats are stored as double because F reads back only doubles. Collapsed names
-                // are sorted because a HashSet has no stable order.
+                // Floats are stored as double because ReadFloat reads back only doubles. Collapsed
+                // names are sorted because a HashSet has no stable order.
                 var o = new Dictionary<string, object>
                 {
                     ["_info"] = "Ultimate SCM: panel state on this PC (window, last opened mod, filters and pinned configs). Delete it to go back to defaults.",
@@ -110,9 +110,9 @@ namespace UltimateSCM.UI
         /// <summary>
         /// Missing, non-numeric or NaN values read as 0, which means not saved.
         /// </summary>
-        private static float F(Dictionary<string, object> o, string k) =>
+        private static float ReadFloat(Dictionary<string, object> o, string k) =>
             o.TryGetValue(k, out object v) && v is double d && !double.IsNaN(d) ? (float)d : 0f;
-        private static bool B(Dictionary<string, object> o, string k, bool def) =>
+        private static bool ReadBool(Dictionary<string, object> o, string k, bool def) =>
             o.TryGetValue(k, out object v) && v is bool b ? b : def;
     }
 }
