@@ -38,7 +38,7 @@ namespace UltimateSCM.Tests
     }
 
     /// <summary>
-    /// The panel's jobs 2 to 6 (open and close, browse, search and filters, every editor, reset) used
+    /// The panel's tools (open and close, browse, search and filters, every editor, reset) used
     /// as a player uses them, on the one in-process plug-in, and the rules they rest on. Each test
     /// leaves the sample mod at its defaults, the filters off, the main menu up and the panel closed.
     /// </summary>

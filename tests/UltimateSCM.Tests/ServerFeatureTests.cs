@@ -13,9 +13,9 @@ using Xunit;
 namespace UltimateSCM.Tests
 {
     /// <summary>
-    /// Jobs 24 to 31 between real processes on 127.0.0.1: one dedicated server (admin ids admin1 and
-    /// admin2; the sample mod shown to players; a greeting, a difficulty and a note set by its owner)
-    /// with its admin's panel open, shared by the tests, and players started by each test.
+    /// The server features between real processes on 127.0.0.1: one dedicated server (admin ids
+    /// admin1 and admin2; the sample mod shown to players; a greeting, a difficulty and a note set by
+    /// its owner) with its admin's panel open, shared by the tests, and players started by each test.
     /// </summary>
     public class ServerFeatureTests : IClassFixture<ServerFeatureTests.World>
     {

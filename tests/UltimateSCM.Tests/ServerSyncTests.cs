@@ -11,9 +11,9 @@ using Xunit;
 namespace UltimateSCM.Tests
 {
     /// <summary>
-    /// Sync between a server and its players (jobs 9 and 17 to 23): a dedicated server whose
-    /// adminlist.txt holds admin1, the admin Alice and the plain player Bob, each an example host
-    /// process on 127.0.0.1; then the rules the sync rests on, through the in-process plug-in.
+    /// Sync between a server and its players: a dedicated server whose adminlist.txt holds admin1,
+    /// the admin Alice and the plain player Bob, each an example host process on 127.0.0.1; then the
+    /// rules the sync rests on, through the in-process plug-in.
     /// </summary>
     public class ServerSyncTests : IDisposable
     {
@@ -114,10 +114,10 @@ namespace UltimateSCM.Tests
         private static List<string> OpenSampleMod(HostProcess p, bool pump = false) =>
             Screen(p, pump, "key F7", "wait 0.3", "click Sample Mod  (", "wait 0.3");
 
-        // ---------------- jobs ----------------
+        // ---------------- between processes ----------------
 
         [Fact]
-        public void Job17_SyncStartsWithTheWorldAndUnlocksPlayerOnlyEntriesOnce()
+        public void SyncStartsWithTheWorldAndUnlocksPlayerOnlyEntriesOnce()
         {
             HostProcess server = Server();
             Await(server, "2 player-only config(s) unlocked automatically: Sample Mod › Marker key, Sample Mod › Marker color");
@@ -139,7 +139,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job18_JoiningPlayersGetTheSnapshotForTheirRole()
+        public void JoiningPlayersGetTheSnapshotForTheirRole()
         {
             Cfg("server", "example.samplemod.rules.cfg", "Rules", "DropOnDeath = false");
             Cfg("bob", "example.samplemod.cfg", "Gameplay", "MaxStackSize = 77");
@@ -163,7 +163,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job19_ServerChangesReachEveryPlayerAtOnceAndAreLogged()
+        public void ServerChangesReachEveryPlayerAtOnceAndAreLogged()
         {
             HostProcess server = Server(), alice = Player("Alice", "admin1"), bob = Player("Bob", "player1");
             JoinAll(server, alice, bob);
@@ -188,7 +188,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job20_AdminEditsServerValuesFromAPlayersPanel()
+        public void AdminEditsServerValuesFromAPlayersPanel()
         {
             const string LootRate = "example.syncedmod|World|LootRate";
             string[] all = { "--plugins", "UltimateSCM.dll,SampleMod.dll,SyncedMod.dll" };
@@ -211,7 +211,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job21_AccessPerModAndEntryFollowsOnPlayersPanelsWithTheirNotes()
+        public void AccessPerModAndEntryFollowsOnPlayersPanelsWithTheirNotes()
         {
             HostProcess server = Server(), alice = Player("Alice", "admin1"), bob = Player("Bob", "player1");
             JoinAll(server, alice, bob);
@@ -243,7 +243,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job22_AdminNotesAreWrittenShownWithAuthorAndRemoved()
+        public void AdminNotesAreWrittenShownWithAuthorAndRemoved()
         {
             HostProcess server = Server(), alice = Player("Alice", "admin1");
             JoinAll(server, alice);
@@ -268,7 +268,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job23_LeavingRestoresOwnValuesAndACrashIsRecoveredAtTheNextStart()
+        public void LeavingRestoresOwnValuesAndACrashIsRecoveredAtTheNextStart()
         {
             Cfg("server", "example.samplemod.cfg", "Gameplay", "MaxStackSize = 120");
             Cfg("server", "example.samplemod.rules.cfg", "Rules", "DropOnDeath = false");
@@ -295,7 +295,7 @@ namespace UltimateSCM.Tests
         }
 
         [Fact]
-        public void Job9_ExtremeValuesAskBeforeReachingOtherPlayers()
+        public void ExtremeValuesAskBeforeReachingOtherPlayers()
         {
             HostProcess server = Server(), alice = Player("Alice", "admin1");
             JoinAll(server, alice);
